@@ -1,0 +1,42 @@
+using System;
+using System.Runtime.InteropServices;
+
+namespace JalnoVan.Linux.Models;
+
+/// <summary>
+/// Binding for the AAC plugin; BASS_StreamCreateFile2 never calls it and sends AAC files to the
+/// core decoder.
+/// </summary>
+public class BassAac
+{
+    public delegate void BASS_FILEPROCS(int Handle, int Channel, int Data, IntPtr User);
+
+    /// <summary>Assembly for the dynamic library.</summary>
+    public const string BassAssembly = "libbass_aac.so";
+
+    [DllImport("libbass_aac.so", EntryPoint = "BASS_AAC_StreamCreateFileUser")]
+    public static extern uint BASS_AAC_StreamCreateFileUser(uint system, uint flags, BassAac.BASS_FILEPROCS proc, uint user);
+
+    [DllImport("libbass_aac.so", EntryPoint = "BASS_AAC_StreamCreateFile")]
+    public static extern uint BASS_AAC_StreamCreateFile(bool mem, string file, uint offset, uint length, uint flags);
+    
+    /// <summary>
+    /// Playback and init come from the core library, so libbass.so must be loadable too.
+    /// </summary>
+    [DllImport("libbass.so", EntryPoint = "BASS_ChannelPlay")]
+    public static extern bool BASS_ChannelPlay(uint handle, bool restart);
+    
+    [DllImport("libbass.so", EntryPoint = "BASS_Init")]
+    public static extern uint BASS_Init(int device, uint freq, uint flags, uint win, IntPtr dsguid);
+    
+    /// <summary>
+    /// Convenience overload that always opens from a file path (mem=false).
+    /// </summary>
+    public static uint BASS_AAC_StreamCreateFile(string file,
+        uint offset,
+        uint length,
+        uint flags)
+    {
+        return BASS_AAC_StreamCreateFile(false, file, offset, (uint)length, flags);
+    }
+}
