@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.InteropServices;
 using System.Security.Cryptography;
-using JalnoVan.Linux.Services;
 
 namespace JalnoVan.Linux.Models;
 

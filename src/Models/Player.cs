@@ -76,7 +76,7 @@ namespace JalnoVan.Linux.Models
                 if (audioFilePath != "")
                 {
                     //Stop the current stream before creating a new one
-                    if (state == State.Playing || state == State.Paused)
+                    if (state != State.Unknown)
                     {
                         Bass.BASS_ChannelStop(stream);
                         _state = State.Stopped;

@@ -155,7 +155,7 @@ public class NetRadioViewModel : ViewModelBase
         Dispatcher.UIThread.Post(() =>
         {
             Console.WriteLine("meta info changed");
-            var text = Marshal.PtrToStringAuto(Bass.BASS_ChannelGetTags(handle, 5));
+            var text = Marshal.PtrToStringAuto(Bass.BASS_ChannelGetTags(channel, 5));
             if (text != null)
             {
                 // Substring(pos, pos2) takes pos2 characters from pos, stopping at the first ';'.

@@ -29,6 +29,7 @@ using Avalonia.Controls.Shapes;
 using System.Reflection;
 using System.Timers;
 using MetaBrainz.MusicBrainz.CoverArt;
+using TextBox = Avalonia.Controls.TextBox;
 
 namespace JalnoVan.Linux.Views
 {

@@ -23,7 +23,6 @@ using System.Drawing;
 using System.Text.Json.Serialization;
 using DiscUtils.Streams;
 using Avalonia.Media.Imaging;
-using static JalnoVan.Linux.ViewModels.AlbumPageViewModel;
 using JalnoVan.Linux.Views;
 
 namespace JalnoVan.Linux.Views

@@ -6,15 +6,11 @@ using Avalonia.Data;
 using Avalonia.Layout;
 using Avalonia.Media.Immutable;
 using Avalonia.Styling;
-using JalnoVan.Linux.Code;
 using JalnoVan.Linux.ViewModels;
-using JalnoVan.Linux.Helpers;
 using JalnoVan.Linux.Properties;
 using Avalonia.Input;
 using Avalonia.Threading;
-using JalnoVan.Linux.Services;
 using System.Reactive.Linq;
-using JalnoVan.Linux.Extension;
 using JalnoVan.Linux.Views;
 
 namespace JalnoVan.Linux.Views
@@ -116,10 +112,10 @@ namespace JalnoVan.Linux.Views
             });
 
             // Menu entries appear in the order added here.
-            AddTrackMenuItem(menu, Resources.Play, "DataContext.ContextMenuCommand_Play");
-            AddTrackMenuItem(menu, Resources.AlbumMetaInfo, "DataContext.ContextMenuCommand_Info");
-            AddTrackMenuItem(menu, Resources.EditAudioFileMetaData, "DataContext.ContextMenuCommand_MetaInfo");
-            AddTrackMenuItem(menu, Resources.ShowAudioFilesinFilesManager, "DataContext.ContextMenuCommand_Show");
+            AddTrackMenuItem(menu, Properties.Resources.Play, "DataContext.ContextMenuCommand_Play");
+            AddTrackMenuItem(menu, Properties.Resources.AlbumMetaInfo, "DataContext.ContextMenuCommand_Info");
+            AddTrackMenuItem(menu, Properties.Resources.EditAudioFileMetaData, "DataContext.ContextMenuCommand_MetaInfo");
+            AddTrackMenuItem(menu, Properties.Resources.ShowAudioFilesinFilesManager, "DataContext.ContextMenuCommand_Show");
 
             return menu;
         }

@@ -1,7 +1,10 @@
 using System;
 using System.Drawing;
 using System.IO;
+using System.Collections.Generic;
+using System.Linq;
 using Avalonia.Controls;
+using Avalonia.Controls.Templates;
 using Avalonia.Data;
 using Avalonia.Input;
 using Avalonia.Interactivity;
@@ -34,10 +37,27 @@ public partial class MainWindow : MyWindow
     private ScrollViewer albumPanel;
     private Border DragMe;
     private TreeView albums;
+    public static MainWindow current;
+    /// <summary>
+    /// Set by Quit: without it, closing the window only hides it, and the tray's Show brings it
+    /// back.
+    /// </summary>
+    public bool isExit = false;
 
     public MainWindow()
     {
+        current = this;
         InitializeComponent();
+        albums.DataTemplates.Add(new FuncTreeDataTemplate<AlbumItem>((item, scope) => BuildAlbumTreeItem(), item => item.GetAllTracks));
+        albums.DataTemplates.Add(new FuncDataTemplate<Track>((track, scope) => BuildTrackItem(scope)));
+        Closing += (sender, e) =>
+        {
+            if (!isExit)
+            {
+                e.Cancel = true;
+                Hide();
+            }
+        };
 
         // Drop is handled at window level. DragMe is only marked as a drop target, so a dropped
         // item bubbles up to this handler.
@@ -91,6 +111,7 @@ public partial class MainWindow : MyWindow
         utilitiesMenu.Items.Add(CreateMenuItem(Properties.Resources.EditAudioFileMetaData, "Utils_EditMetaInfoCommand"));
         utilitiesMenu.Items.Add(CreateMenuItem(Properties.Resources.FormatConverter, "ConverterCommand"));
         utilitiesMenu.Items.Add(CreateMenuItem(Properties.Resources.CDRipper, "CDRipperCommand"));
+        utilitiesMenu.Items.Add(CreateMenuItem(Properties.Resources.InternetRadio, "NetRadioCommand"));
         menu.Items.Add(utilitiesMenu);
 
         var helpMenu = CreateMenuItem(Properties.Resources.Help);
@@ -360,5 +381,56 @@ public partial class MainWindow : MyWindow
         // Auto grid columns are sized for that width from the start.
         text.Text = "00:00:00";
         return text;
+    }
+
+    /// <summary>
+    /// Dropped files, and the audio files directly inside dropped folders, are appended as albums.
+    /// </summary>
+    private void DragMe_Drop(object sender, DragEventArgs e)
+    {
+        var files = new List<string>();
+        foreach (var path in e.Data.GetFiles()?.Select(item => item.TryGetLocalPath()) ?? new string[0])
+        {
+            if (Directory.Exists(path)) files.AddRange(Directory.GetFiles(path).OrderBy(f => f));
+            else files.Add(path);
+        }
+        (DataContext as MainWindowViewModel).AddAudioFiles(files, true);
+    }
+
+    /// <summary>
+    /// Fits the album list to the window's height below the menu and player, so it scrolls inside
+    /// the window.
+    /// </summary>
+    private void AvaloniaObject_OnPropertyChanged(object sender, AvaloniaPropertyChangedEventArgs e)
+    {
+        if (e.Property == HeightProperty && !double.IsNaN(Height) && albumPanel != null)
+        {
+            albumPanel.Height = Math.Max(Height - 170, 0);
+        }
+    }
+
+    private void Albums_OnSelectionChanged2(object sender, SelectionChangedEventArgs e)
+    {
+        (DataContext as MainWindowViewModel).selectedItem = albums.SelectedItem;
+    }
+
+    private void PlaySlider_OnPointerReleased(object sender, PointerReleasedEventArgs e)
+    {
+        (DataContext as MainWindowViewModel).SeekTo(playSlider.Value);
+    }
+
+    private void InputElement_OnTapped(object sender, TappedEventArgs e)
+    {
+        (DataContext as MainWindowViewModel).SeekTo(playSlider.Value);
+    }
+
+    private void VolumeSlider_OnValueChanged(object sender, Avalonia.Controls.Primitives.RangeBaseValueChangedEventArgs e)
+    {
+        Bass.BASS_SetVolume((float)(volumeSlider.Value / 100));
+    }
+
+    private void VolumeSlider_OnTapped(object sender, TappedEventArgs e)
+    {
+        Bass.BASS_SetVolume((float)(volumeSlider.Value / 100));
     }
 }

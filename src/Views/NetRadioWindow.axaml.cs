@@ -1,3 +1,4 @@
+using Avalonia.Controls;
 namespace JalnoVan.Linux.Views {
     public class NetRadioWindow : Avalonia.Controls.Window {
         internal Avalonia.Controls.TextBox name;
