@@ -389,7 +389,7 @@ public partial class MainWindow : MyWindow
     private void DragMe_Drop(object sender, DragEventArgs e)
     {
         var files = new List<string>();
-        foreach (var path in e.Data.GetFiles()?.Select(item => item.TryGetLocalPath()) ?? new string[0])
+        foreach (var path in e.Data.GetFileNames() ?? new string[0])
         {
             if (Directory.Exists(path)) files.AddRange(Directory.GetFiles(path).OrderBy(f => f));
             else files.Add(path);

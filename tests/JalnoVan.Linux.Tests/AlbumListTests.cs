@@ -1,0 +1,142 @@
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Text.Json;
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Headless.XUnit;
+using Avalonia.Input;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
+using JalnoVan.Linux.Models;
+using JalnoVan.Linux.ViewModels;
+using JalnoVan.Linux.Views;
+using Xunit;
+
+namespace JalnoVan.Linux.Tests
+{
+    /// <summary>
+    /// The main window's album list: opening, dropping, saving, loading and removing albums, and
+    /// the preference read at start.
+    /// </summary>
+    public class AlbumListTests
+    {
+        static string[] TextsIn(Visual visual)
+        {
+            return visual.GetVisualDescendants().OfType<TextBlock>().Select(t => t.Text).ToArray();
+        }
+
+        [AvaloniaFact]
+        public void OpenedFilesBecomeAlbumsInTheTree()
+        {
+            var window = TestApp.OpenMainWindow();
+            var vm = (MainWindowViewModel)window.DataContext;
+            string folder = TestAudio.Folder();
+            string wav = TestAudio.WriteWav(Path.Combine(folder, "disc.wav"), 10);
+            vm.AddAudioFiles(new List<string> { AlbumTests.WriteCue(folder, "disc.wav"), wav }, false);
+            Dispatcher.UIThread.RunJobs();
+
+            var tree = window.FindControl<TreeView>("albums");
+            var row = (TreeViewItem)tree.ContainerFromIndex(0);
+            Assert.Contains("Cue Album", TextsIn(row));
+            Assert.Contains("03 Tracks  00:10", TextsIn(row));
+            row.IsExpanded = true;
+            Dispatcher.UIThread.RunJobs();
+            Assert.Contains("Two", TextsIn(row));
+            Assert.Contains("00:03  Guest", TextsIn(row));
+
+            vm.AddAudioFiles(new List<string> { TestAudio.WriteTaggedWav(Path.Combine(folder, "x.wav"), 1, "Other", "X", 1) }, false);
+            Assert.Equal("Other", Assert.Single(vm.allItems).AlbumTitle);
+        }
+
+        [AvaloniaFact]
+        public void DroppedFolderAddsItsAudioFiles()
+        {
+            var window = TestApp.OpenMainWindow();
+            var vm = (MainWindowViewModel)window.DataContext;
+            string folder = TestAudio.Folder();
+            TestAudio.WriteTaggedWav(Path.Combine(folder, "1.wav"), 1, "Dropped", "A", 1);
+            TestAudio.WriteTaggedWav(Path.Combine(folder, "2.wav"), 1, "Dropped", "B", 2);
+            var data = new DataObject();
+            data.Set(DataFormats.FileNames, new[] { folder });
+            var target = window.FindControl<Border>("DragMe");
+            target.RaiseEvent(new DragEventArgs(DragDrop.DropEvent, data, target, new Point(1, 1), KeyModifiers.None));
+
+            var album = Assert.Single(vm.allItems);
+            Assert.Equal(new[] { "A", "B" }, album.CueObj.Tracks.Select(t => t.Title));
+        }
+
+        [AvaloniaFact]
+        public void SavedAlbumListLoadsBackAndRemoveTakesAnAlbumOut()
+        {
+            var window = TestApp.OpenMainWindow();
+            var vm = (MainWindowViewModel)window.DataContext;
+            string folder = TestAudio.Folder();
+            string wav = TestAudio.WriteWav(Path.Combine(folder, "disc.wav"), 10);
+            string single = TestAudio.WriteTaggedWav(Path.Combine(folder, "s.wav"), 2, "Single", "Only", 1);
+            vm.AddAudioFiles(new List<string> { AlbumTests.WriteCue(folder, "disc.wav"), wav, single }, false);
+            string list = Path.Combine(folder, "albums.mf");
+            vm.SaveAlbumList(list);
+
+            vm.ClearListCommand();
+            vm.LoadAlbumList(list);
+            Assert.Equal(new[] { "Cue Album", "Single" }, vm.allItems.Select(a => a.AlbumTitle));
+            Assert.Equal(new[] { "One", "Two", "Three" }, vm.allItems[0].CueObj.Tracks.Select(t => t.Title));
+            Assert.Equal(new[] { 4, 3, 3 }, vm.allItems[0].CueObj.Tracks.Select(t => t.Length));
+            Assert.Equal(7, vm.allItems[0].CueObj.Tracks[2].Indices[0].Seconds);
+            Assert.Equal(wav, vm.allItems[0].CueObj.AudioFileFullName);
+            Assert.Equal(10, vm.allItems[0].Length);
+
+            vm.ContextMenuCommand_Remove(vm.allItems[0].CueObj.Tracks[1]);
+            Assert.Equal("Single", Assert.Single(vm.allItems).AlbumTitle);
+        }
+
+        [AvaloniaFact]
+        public void PreferenceIsReadAtStartUnlessReset()
+        {
+            string folder = TestAudio.Folder();
+            string list = Path.Combine(folder, "default.mf");
+            File.WriteAllText(list, "[]");
+            var pref = new Preference { albumFontSize = "30", trackFontSize = "12", classes = false, isArtworkShown = true, defaultAlbumList = list };
+            string home = System.Environment.GetEnvironmentVariable("HOME");
+            File.WriteAllText(Path.Combine(home, ".jalnovan.json"), JsonSerializer.Serialize(pref));
+            try
+            {
+                var vm = (MainWindowViewModel)TestApp.OpenMainWindow().DataContext;
+                Assert.Equal("30", vm.albumFontSize);
+                Assert.False(vm.Classes);
+                Assert.Equal(list, vm.pref.defaultAlbumList);
+
+                var reset = (MainWindowViewModel)TestApp.OpenMainWindow(true, "RESET").DataContext;
+                Assert.Null(reset.pref);
+                Assert.Equal("25", reset.albumFontSize);
+                Assert.True(reset.Classes);
+            }
+            finally
+            {
+                File.Delete(Path.Combine(home, ".jalnovan.json"));
+            }
+        }
+
+        [AvaloniaFact]
+        public void TagsSavedInTheMetadataEditorReadBack()
+        {
+            TestApp.OpenMainWindow();
+            string file = TestAudio.WriteTaggedWav(Path.Combine(TestAudio.Folder(), "t.wav"), 1, "Before", "Song", 1);
+            var editor = new EditAlbumMetaInfoWindow2();
+            editor.Show();
+            var vm = (EditAlbumMetaInfoViewModel2)editor.DataContext;
+            vm.allItems.Add(new Helper().ProcessSingleAudioFileAsync(file));
+            vm.allFiles.Add(file);
+            editor.FindControl<ListBox>("albums").SelectedIndex = 0;
+            Dispatcher.UIThread.RunJobs();
+            vm.albumTitle = "After";
+            vm.trackTitle = "New title";
+            vm.OnSaveClickCommand();
+
+            using var tags = TagLib.File.Create(file);
+            Assert.Equal("After", tags.Tag.Album);
+            Assert.Equal("New title", tags.Tag.Title);
+        }
+    }
+}
