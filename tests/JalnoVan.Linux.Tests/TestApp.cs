@@ -49,7 +49,7 @@ namespace JalnoVan.Linux.Tests
         }
 
         /// <summary>
-        /// Runs the UI thread's jobs until the condition holds or the time is up.
+        /// Runs the UI thread's loop, timers included, until the condition holds or the time is up.
         /// </summary>
         public static bool WaitFor(Func<bool> condition, double seconds = 10)
         {
@@ -57,8 +57,7 @@ namespace JalnoVan.Linux.Tests
             while (!condition())
             {
                 if (DateTime.Now > end) return false;
-                Dispatcher.UIThread.RunJobs();
-                Thread.Sleep(20);
+                Dispatcher.UIThread.MainLoop(new CancellationTokenSource(20).Token);
             }
             return true;
         }
