@@ -231,6 +231,15 @@ namespace JalnoVan.Linux.ViewModels
             // An empty selection returns before the button is disabled, so no re-enable is needed.
             if (files.Count == 0) return;
             var myfiles = files.Select(file => file.Path.LocalPath).ToList();
+            AudioConvertFiles(myfiles);
+        }
+
+        /// <summary>
+        /// Converts the first of the chosen files on a worker thread, as AudioConvertCommand2 does
+        /// after its file picker.
+        /// </summary>
+        public void AudioConvertFiles(List<string> myfiles)
+        {
             convertButton.IsEnabled = false;
             busy = true;
             Task.Run(new Action(async () =>
