@@ -172,10 +172,10 @@ public class NetRadioViewModel : ViewModelBase
             }
             else
             {
-                text = Marshal.PtrToStringAuto(Bass.BASS_ChannelGetTags(handle, 2));
+                text = Marshal.PtrToStringAuto(Bass.BASS_ChannelGetTags(channel, 2));
                 if (text == null)
                 {
-                    text = Marshal.PtrToStringAuto(Bass.BASS_ChannelGetTags(handle, 81920));
+                    text = Marshal.PtrToStringAuto(Bass.BASS_ChannelGetTags(channel, 81920));
                     if (text != null)
                     {
                         var pos=text.IndexOf(",");
