@@ -119,9 +119,9 @@ namespace JalnoVan.Linux.Tests
         }
 
         [AvaloniaFact]
-        public void TagsSavedInTheMetadataEditorReadBack()
+        public void TagsSavedInTheMetadataEditorsReadBack()
         {
-            TestApp.OpenMainWindow();
+            var main = TestApp.OpenMainWindow();
             string file = TestAudio.WriteTaggedWav(Path.Combine(TestAudio.Folder(), "t.wav"), 1, "Before", "Song", 1);
             var editor = new EditAlbumMetaInfoWindow2();
             editor.Show();
@@ -134,9 +134,24 @@ namespace JalnoVan.Linux.Tests
             vm.trackTitle = "New title";
             vm.OnSaveClickCommand();
 
-            using var tags = TagLib.File.Create(file);
-            Assert.Equal("After", tags.Tag.Album);
-            Assert.Equal("New title", tags.Tag.Title);
+            using (var tags = TagLib.File.Create(file))
+            {
+                Assert.Equal("After", tags.Tag.Album);
+                Assert.Equal("New title", tags.Tag.Title);
+            }
+
+            var mainVm = (MainWindowViewModel)main.DataContext;
+            mainVm.AddAudioFiles(new List<string> { file }, false);
+            mainVm.ContextMenuCommand_MetaInfo(mainVm.allItems[0]);
+            var albumEditor = Assert.IsType<EditAlbumMetaInfoWindow>(Assert.Single(main.OwnedWindows));
+            var albumVm = (EditAlbumMetaInfoViewModel)albumEditor.DataContext;
+            Assert.Equal("After", albumVm.albumTitle);
+            albumVm.albumTitle = "From the context menu";
+            albumVm.OnSaveClickCommand();
+            using (var tags = TagLib.File.Create(file))
+            {
+                Assert.Equal("From the context menu", tags.Tag.Album);
+            }
         }
     }
 }
