@@ -206,7 +206,8 @@ public partial class MainWindow : MyWindow
             Value = 0
         };
         nameScope.Register("playSlider", playSlider);
-        playSlider.PointerReleased += PlaySlider_OnPointerReleased;
+        // Slider and its thumb handle the release themselves, so the handler asks for handled ones too.
+        playSlider.AddHandler(PointerReleasedEvent, PlaySlider_OnPointerReleased, Avalonia.Interactivity.RoutingStrategies.Bubble, true);
         playSlider.Tapped += InputElement_OnTapped;
         playSlider.HorizontalAlignment = HorizontalAlignment.Stretch;
         playSlider.VerticalAlignment = VerticalAlignment.Top;
@@ -416,12 +417,21 @@ public partial class MainWindow : MyWindow
 
     private void PlaySlider_OnPointerReleased(object sender, PointerReleasedEventArgs e)
     {
-        (DataContext as MainWindowViewModel).SeekTo(playSlider.Value);
+        SeekToPointer(e.GetPosition(playSlider).X);
     }
 
     private void InputElement_OnTapped(object sender, TappedEventArgs e)
     {
-        (DataContext as MainWindowViewModel).SeekTo(playSlider.Value);
+        SeekToPointer(e.GetPosition(playSlider).X);
+    }
+
+    /// <summary>
+    /// Seeks to the point under the pointer rather than to the slider's Value, which the playing
+    /// timer keeps moving.
+    /// </summary>
+    private void SeekToPointer(double x)
+    {
+        (DataContext as MainWindowViewModel).SeekTo(Math.Clamp(100 * x / playSlider.Bounds.Width, 0, 100));
     }
 
     private void VolumeSlider_OnValueChanged(object sender, Avalonia.Controls.Primitives.RangeBaseValueChangedEventArgs e)
