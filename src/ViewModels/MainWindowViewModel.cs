@@ -167,7 +167,7 @@ namespace JalnoVan.Linux.ViewModels
         /// <summary>
         /// An album list is allItems as UTF-8 JSON; the parameter names that encoding.
         /// </summary>
-        public async void LoadListCommand2(string encoding)
+        public async void LoadListCommand2(object encoding)
         {
             var files = await MainWindow.current.StorageProvider.OpenFilePickerAsync(new FilePickerOpenOptions
             {
@@ -177,7 +177,7 @@ namespace JalnoVan.Linux.ViewModels
             if (files.Count > 0) LoadAlbumList(files[0].Path.LocalPath);
         }
 
-        public async void SaveListCommand2(string encoding)
+        public async void SaveListCommand2(object encoding)
         {
             var file = await MainWindow.current.StorageProvider.SaveFilePickerAsync(new FilePickerSaveOptions
             {
