@@ -50,7 +50,7 @@ namespace JalnoVan.Linux.Tests
             var window = TestApp.OpenMainWindow();
             var helper = ((MainWindowViewModel)window.DataContext).helper;
             string folder = TestAudio.Folder();
-            string second = TestAudio.WriteTaggedWav(Path.Combine(folder, "a.wav"), 2, "Grouped", "Second", 2);
+            string second = TestAudio.WriteTaggedWav(Path.Combine(folder, "a.flac"), 2, "Grouped", "Second", 2);
             string first = TestAudio.WriteTaggedWav(Path.Combine(folder, "b.wav"), 3, "Grouped", "First", 1);
 
             var album = Assert.Single(helper.ProcessAudioFiles(new List<string> { second, first }));

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using JalnoVan.Linux.Models;
 
 namespace JalnoVan.Linux.Tests
 {
@@ -39,11 +40,21 @@ namespace JalnoVan.Linux.Tests
         }
 
         /// <summary>
-        /// A tagged WAV: album, title and track number in its ID3v2 tag.
+        /// A tagged WAV, or FLAC when the path ends in .flac (encoded through the BASS stand-in):
+        /// album, title and track number in its tag.
         /// </summary>
         public static string WriteTaggedWav(string path, double seconds, string album, string title, uint track)
         {
-            WriteWav(path, seconds);
+            if (path.EndsWith(".flac"))
+            {
+                Bass.BASS_Init(-1, 44100, 0, 0, IntPtr.Zero);
+                uint stream = Bass.BASS_StreamCreateFile(WriteWav(path + ".wav", seconds), 0, 0, 0x200000);
+                BassFlac_enc.BASS_Encode_FLAC_StartFile(stream, null, 0, path);
+                while (Bass.GetChannelData((int)stream, new byte[65536], 65536) != -1) { }
+                Bass_enc.BASS_Encode_Stop(stream);
+                Bass.BASS_StreamFree(stream);
+            }
+            else WriteWav(path, seconds);
             using var file = TagLib.File.Create(path);
             file.Tag.Album = album;
             file.Tag.Title = title;
