@@ -178,6 +178,7 @@ namespace JalnoVan.Linux.Models
             {
                 handler(this, new PropertyChangedEventArgs(propertyName));
             }
+            this.RaisePropertyChanged(propertyName);
         }
         public static byte[] GetBytesFromFile(string filename)
         {

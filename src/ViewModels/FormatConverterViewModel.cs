@@ -294,34 +294,35 @@ namespace JalnoVan.Linux.ViewModels
                     imageBytes = mwvm.helper.GetImageBytesFromAudioFile(myfiles[0]);
                 });
                 uint code = 0;
-                // The new extension is appended to the full source name. For example, "song.flac"
-                // becomes "song.flac.mp3".
+                // The output goes to the chosen folder, the new extension appended to the source's
+                // whole file name. For example, "song.flac" becomes "<directory>/song.flac.mp3".
+                string outname = System.IO.Path.Combine(directory, System.IO.Path.GetFileName(myfiles[0]));
                 if (formatIndex == 1)
                 {
                     outfilename = ".flac";
                     code = BassFlac_enc.BASS_Encode_FLAC_StartFile(stream, "-0 --bps=768",
-                    BASS_ENCODE_FP_AUTO, myfiles[0] + outfilename);
+                    BASS_ENCODE_FP_AUTO, outname + outfilename);
                 }
                 else if (formatIndex == 2)
                 {
                     outfilename = ".mp3";
                     code = BassMp3_enc.BASS_Encode_MP3_StartFile(stream, "-b 720"
-                    , BASS_ENCODE_FP_AUTO, myfiles[0] + outfilename);
+                    , BASS_ENCODE_FP_AUTO, outname + outfilename);
                 }else if (formatIndex == 0)
                 {
                     outfilename = ".wav";
-                    code = Bass_enc.BASS_Encode_Start(stream, myfiles[0] + outfilename, BASS_ENCODE_PCM
+                    code = Bass_enc.BASS_Encode_Start(stream, outname + outfilename, BASS_ENCODE_PCM
                     , null, IntPtr.Zero);
                 }
                 else if (formatIndex == 3)
                 {
                     outfilename = ".ogg";
-                    code = BassOgg_enc.BASS_Encode_OGG_StartFile(stream, null, BASS_ENCODE_FP_AUTO, myfiles[0] + outfilename);
+                    code = BassOgg_enc.BASS_Encode_OGG_StartFile(stream, null, BASS_ENCODE_FP_AUTO, outname + outfilename);
                 }
                 else
                 {
                     outfilename = ".opus";
-                    code = BassOpus_enc.BASS_Encode_OPUS_StartFile(stream, null, BASS_ENCODE_FP_AUTO, myfiles[0] + outfilename);
+                    code = BassOpus_enc.BASS_Encode_OPUS_StartFile(stream, null, BASS_ENCODE_FP_AUTO, outname + outfilename);
                 }
                 // A failed start is only reported. The decode loop below still runs.
                 if (code == 0)
@@ -358,7 +359,7 @@ namespace JalnoVan.Linux.ViewModels
                 try
                 {
 
-                    TagLib.File tagFile = TagLib.File.Create(myfiles[0]+outfilename);
+                    TagLib.File tagFile = TagLib.File.Create(outname+outfilename);
                     if (tag_info.Value.tags != null)
                     {
                         tagFile.Tag.Album = tag_info.Value.tags.Album;

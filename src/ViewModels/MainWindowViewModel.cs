@@ -76,9 +76,9 @@ namespace JalnoVan.Linux.ViewModels
         }
 
         /// <summary>
-        /// Reads ~/.jalnovan.json unless the program was started with RESET, applies it and loads
-        /// its default album list. Audio files on the command line are opened once the window has
-        /// this view model.
+        /// Reads ~/.jalnovan.json unless the program was started with RESET, loads its default album
+        /// list and then applies it, to those albums too. Audio files on the command line are opened
+        /// once the window has this view model.
         /// </summary>
         public MainWindowViewModel()
         {
@@ -90,11 +90,11 @@ namespace JalnoVan.Linux.ViewModels
             if ((app == null || !app.isReset) && File.Exists(confile))
             {
                 pref = JsonSerializer.Deserialize<Preference>(File.ReadAllText(confile));
-                RefreshMainWindow(pref);
                 if (!string.IsNullOrEmpty(pref.defaultAlbumList) && File.Exists(pref.defaultAlbumList))
                 {
                     LoadAlbumList(pref.defaultAlbumList);
                 }
+                RefreshMainWindow(pref);
             }
             var files = app?.ml_args?.Where(a => a.ToUpper() != "RESET").ToList();
             if (files != null && files.Count > 0)

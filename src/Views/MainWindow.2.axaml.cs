@@ -38,7 +38,7 @@ namespace JalnoVan.Linux.Views
         {
             return new Binding(path)
             {
-                RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(TreeView) }
+                RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(TreeView), Tree = TreeType.Logical }
             };
         }
 
@@ -128,8 +128,8 @@ namespace JalnoVan.Linux.Views
         }
 
         /// <summary>
-        /// The menu sits inside the row's visual tree, so its TreeView bindings resolve through the
-        /// row up to the tree.
+        /// The menu lives in its own popup, so its TreeView bindings walk the logical tree through
+        /// the row up to the tree.
         /// </summary>
         private static ContextMenu BuildAlbumContextMenu()
         {

@@ -20,14 +20,16 @@ namespace JalnoVan.Linux.Views
         private static Binding TreeViewBinding(string path, BindingMode mode = BindingMode.Default)
         {
             // Commands, classes and font size live on the tree's DataContext rather than on each
-            // track item, so these bindings walk up to the nearest TreeView ancestor; an item's
-            // own DataContext is the track.
+            // track item, so these bindings walk up the logical tree (a context menu's popup is
+            // outside the visual one) to the nearest TreeView ancestor; an item's own DataContext
+            // is the track.
             return new Binding(path)
             {
                 Mode = mode,
                 RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor)
                 {
-                    AncestorType = typeof(TreeView)
+                    AncestorType = typeof(TreeView),
+                    Tree = TreeType.Logical
                 }
             };
         }

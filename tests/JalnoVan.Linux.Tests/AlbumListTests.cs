@@ -87,25 +87,39 @@ namespace JalnoVan.Linux.Tests
             Assert.Equal(wav, vm.allItems[0].CueObj.AudioFileFullName);
             Assert.Equal(10, vm.allItems[0].Length);
 
-            vm.ContextMenuCommand_Remove(vm.allItems[0].CueObj.Tracks[1]);
+            TestApp.RunRowMenu(0, -1, JalnoVan.Linux.Properties.Resources.RemoveAlbumFromList);
             Assert.Equal("Single", Assert.Single(vm.allItems).AlbumTitle);
         }
 
+        static Image Artwork(MainWindow window)
+        {
+            Dispatcher.UIThread.RunJobs();
+            var row = (TreeViewItem)window.FindControl<TreeView>("albums").ContainerFromIndex(0);
+            return row.GetVisualDescendants().OfType<Image>().Single(i => i.Name == "artwork");
+        }
+
         [AvaloniaFact]
-        public void PreferenceIsReadAtStartUnlessReset()
+        public void PreferenceIsReadAtStartAndAppliedToTheDefaultListUnlessReset()
         {
             string folder = TestAudio.Folder();
             string list = Path.Combine(folder, "default.mf");
-            File.WriteAllText(list, "[]");
-            var pref = new Preference { albumFontSize = "30", trackFontSize = "12", classes = false, isArtworkShown = true, defaultAlbumList = list };
+            var first = (MainWindowViewModel)TestApp.OpenMainWindow(true).DataContext;
+            first.AddAudioFiles(new List<string> { TestAudio.WriteTaggedWav(Path.Combine(folder, "a.wav"), 1, "Listed", "A", 1) }, false);
+            first.SaveAlbumList(list);
+            var pref = new Preference { albumFontSize = "30", trackFontSize = "12", classes = false, isArtworkShown = false, defaultAlbumList = list };
             string home = System.Environment.GetEnvironmentVariable("HOME");
             File.WriteAllText(Path.Combine(home, ".jalnovan.json"), JsonSerializer.Serialize(pref));
             try
             {
-                var vm = (MainWindowViewModel)TestApp.OpenMainWindow().DataContext;
+                var window = TestApp.OpenMainWindow();
+                var vm = (MainWindowViewModel)window.DataContext;
                 Assert.Equal("30", vm.albumFontSize);
                 Assert.False(vm.Classes);
-                Assert.Equal(list, vm.pref.defaultAlbumList);
+                Assert.Equal("Listed", Assert.Single(vm.allItems).AlbumTitle);
+                Assert.False(Artwork(window).IsVisible);
+                pref.isArtworkShown = true;
+                vm.RefreshMainWindow(pref);
+                Assert.True(Artwork(window).IsVisible);
 
                 var reset = (MainWindowViewModel)TestApp.OpenMainWindow(true, "RESET").DataContext;
                 Assert.Null(reset.pref);
@@ -142,7 +156,7 @@ namespace JalnoVan.Linux.Tests
 
             var mainVm = (MainWindowViewModel)main.DataContext;
             mainVm.AddAudioFiles(new List<string> { file }, false);
-            mainVm.ContextMenuCommand_MetaInfo(mainVm.allItems[0]);
+            TestApp.RunRowMenu(0, -1, JalnoVan.Linux.Properties.Resources.EditAudioFileMetaData);
             var albumEditor = Assert.IsType<EditAlbumMetaInfoWindow>(Assert.Single(main.OwnedWindows));
             var albumVm = (EditAlbumMetaInfoViewModel)albumEditor.DataContext;
             Assert.Equal("After", albumVm.albumTitle);

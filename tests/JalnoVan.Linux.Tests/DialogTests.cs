@@ -74,8 +74,7 @@ namespace JalnoVan.Linux.Tests
             var vm = (MainWindowViewModel)main.DataContext;
             string file = TestAudio.WriteTaggedWav(Path.Combine(TestAudio.Folder(), "i.wav"), 1, "Info Album", "T", 1);
             vm.AddAudioFiles(new System.Collections.Generic.List<string> { file }, false);
-            vm.ContextMenuCommand_Info(vm.allItems[0].CueObj.Tracks[0]);
-            Dispatcher.UIThread.RunJobs();
+            TestApp.RunRowMenu(0, -1, JalnoVan.Linux.Properties.Resources.AlbumMetaInfo);
 
             var info = Assert.IsType<InfoWindow>(Assert.Single(main.OwnedWindows));
             var texts = info.GetLogicalDescendants().OfType<TextBlock>().Select(t => t.Text).ToList();

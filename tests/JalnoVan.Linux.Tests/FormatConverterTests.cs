@@ -14,19 +14,20 @@ namespace JalnoVan.Linux.Tests
     /// </summary>
     public class FormatConverterTests
     {
-        static FormatConverterViewModel Convert(string file, int formatIndex)
+        static FormatConverterViewModel Convert(string file, int formatIndex, string directory)
         {
             var window = new FormatConverterWindow();
             window.Show(MainWindow.current);
             var vm = (FormatConverterViewModel)window.DataContext;
             vm.formatIndex = formatIndex;
+            vm.directory = directory;
             vm.AudioConvertFiles(new List<string> { file });
             Assert.True(TestApp.WaitFor(() => !vm.busy, 60));
             return vm;
         }
 
         [AvaloniaFact]
-        public void ATaggedWavConvertsToEachFormatWithItsTagsCoverAndDuration()
+        public void ATaggedWavConvertsToEachFormatInTheChosenFolderWithItsTagsCoverAndDuration()
         {
             TestApp.OpenMainWindow(true);
             string source = TestAudio.WriteTaggedWav(Path.Combine(TestAudio.Folder(), "song.wav"), 3, "Converted", "Tune", 1);
@@ -37,11 +38,13 @@ namespace JalnoVan.Linux.Tests
                 tags.Save();
             }
 
+            string outFolder = TestAudio.Folder();
             foreach (var (index, ext) in new[] { (1, ".flac"), (2, ".mp3"), (3, ".ogg"), (4, ".opus") })
             {
-                var vm = Convert(source, index);
+                var vm = Convert(source, index, outFolder);
                 Assert.Equal(JalnoVan.Linux.Properties.Resources.ConversionCompleted, vm.result);
-                using var output = TagLib.File.Create(source + ext);
+                Assert.False(File.Exists(source + ext));
+                using var output = TagLib.File.Create(Path.Combine(outFolder, "song.wav" + ext));
                 Assert.Equal("Converted", output.Tag.Album);
                 Assert.Equal("Tune", output.Tag.Title);
                 Assert.Equal(cover, output.Tag.Pictures.Single().Data.Data);

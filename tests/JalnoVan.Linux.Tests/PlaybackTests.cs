@@ -46,7 +46,7 @@ namespace JalnoVan.Linux.Tests
             string folder = TestAudio.Folder();
             string wav = TestAudio.WriteWav(Path.Combine(folder, "disc.wav"), 10);
             var vm = OpenWith(AlbumTests.WriteCue(folder, "disc.wav"), wav);
-            vm.ContextMenuCommand_Play(vm.allItems[0].CueObj.Tracks[1]);
+            TestApp.RunRowMenu(0, 1, JalnoVan.Linux.Properties.Resources.Play);
             Assert.True(TestApp.WaitFor(() => vm.player.state == State.Playing));
             Assert.InRange(Position(vm), 3.9, 4.5);
             Assert.NotNull(vm.allItems[0].note);
@@ -69,7 +69,7 @@ namespace JalnoVan.Linux.Tests
             string wav = TestAudio.WriteWav(Path.Combine(folder, "disc.wav"), 10);
             string single = TestAudio.WriteTaggedWav(Path.Combine(folder, "s.wav"), 5, "Single", "Only", 1);
             var vm = OpenWith(AlbumTests.WriteCue(folder, "disc.wav"), wav, single);
-            vm.ContextMenuCommand_Play(vm.allItems[0].CueObj.Tracks[1]);
+            TestApp.RunRowMenu(0, 1, JalnoVan.Linux.Properties.Resources.Play);
             Assert.True(TestApp.WaitFor(() => vm.player.state == State.Playing));
 
             vm.OnFFClickCommand();

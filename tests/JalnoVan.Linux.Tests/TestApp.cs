@@ -1,11 +1,14 @@
 using System;
+using System.Linq;
 using System.IO;
 using System.Threading;
 using Avalonia;
+using Avalonia.Controls;
 using Avalonia.Headless;
 using Avalonia.ReactiveUI;
 using Avalonia.Themes.Fluent;
 using Avalonia.Threading;
+using Avalonia.VisualTree;
 using JalnoVan.Linux;
 using JalnoVan.Linux.ViewModels;
 using JalnoVan.Linux.Views;
@@ -46,6 +49,32 @@ namespace JalnoVan.Linux.Tests
             window.Show();
             Dispatcher.UIThread.RunJobs();
             return window;
+        }
+
+        /// <summary>
+        /// Clicks an entry of the context menu of an album row in the main window's tree, or of
+        /// one of its track rows when track is not negative, as the program joins it.
+        /// </summary>
+        public static void RunRowMenu(int album, int track, string header)
+        {
+            Dispatcher.UIThread.RunJobs();
+            var row = (TreeViewItem)MainWindow.current.FindControl<TreeView>("albums").ContainerFromIndex(album);
+            string owner = "albumTitleTextBlock";
+            if (track >= 0)
+            {
+                row.IsExpanded = true;
+                Dispatcher.UIThread.RunJobs();
+                row = (TreeViewItem)row.ContainerFromIndex(track);
+                owner = "trackTitle";
+            }
+            var text = row.GetVisualDescendants().OfType<TextBlock>().First(t => t.Name == owner);
+            text.ContextMenu.Open(text);
+            Dispatcher.UIThread.RunJobs();
+            var item = text.ContextMenu.Items.OfType<MenuItem>().Single(i => (string)i.Header == header);
+            Assert.True(item.IsEffectivelyEnabled);
+            item.Command.Execute(item.CommandParameter);
+            text.ContextMenu.Close();
+            Dispatcher.UIThread.RunJobs();
         }
 
         /// <summary>
