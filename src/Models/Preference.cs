@@ -5,7 +5,7 @@ using System.Xml.Serialization;
 namespace JalnoVan.Linux.Models
 {
     /// <summary>
-    /// User preferences as plain auto-properties that XmlSerializer can read and write.
+    /// User preferences as plain properties that XmlSerializer can read and write.
     /// </summary>
     public class Preference
     {
@@ -34,15 +34,15 @@ namespace JalnoVan.Linux.Models
 
         public bool isArtworkShown
         {
-            get;
-            set;
+            get { return _isArtworkShown; }
+            set { _isArtworkShown = value; }
         }
 
         //Audio device
         public int deviceID
         {
-            get;
-            set;
+            get { return _deviceID; }
+            set { _deviceID = value; }
         }
 
         //Album Font Size

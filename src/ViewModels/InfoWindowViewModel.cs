@@ -1,9 +1,11 @@
 using Avalonia;
 using Avalonia.Media;
 using Avalonia.Media.Imaging;
+using Avalonia.Platform;
 using JalnoVan.Linux.Models;
 using JalnoVan.Linux.Views;
 using ReactiveUI;
+using System;
 using System.IO;
 using System.Text.Json;
 
@@ -102,7 +104,7 @@ namespace JalnoVan.Linux.ViewModels
         {
             if (item.ImageBytes == null)
             {
-                Cover = new Bitmap("/Assets/Icon-167.png");
+                Cover = new Bitmap(AssetLoader.Open(new Uri("avares://JalnoVan.Linux/Assets/Icon-167.png")));
                 return;
             }
             // The bitmap reads the stream while it is being constructed, so the stream can be

@@ -134,11 +134,10 @@ public class PreferenceViewModel : ViewModelBase
             return;
         }
 
-        // Only the first character is checked as a digit, so int.Parse can still throw on input
-        // like "2a". The album size has only a maximum of 50 and the track size only a minimum of
-        // 5.
-        if (!char.IsDigit(albumFontSize, 0) || !char.IsDigit(trackFontSize, 0) || int.Parse(albumFontSize) > 50 ||
-            int.Parse(trackFontSize) < 5)
+        // Both sizes must start with a digit and be whole numbers, so input like "2a" is refused.
+        // The album size has only a maximum of 50 and the track size only a minimum of 5.
+        if (!char.IsDigit(albumFontSize, 0) || !char.IsDigit(trackFontSize, 0) || !int.TryParse(albumFontSize, out int albumSize) ||
+            !int.TryParse(trackFontSize, out int trackSize) || albumSize > 50 || trackSize < 5)
         {
             await MessageBox.Show(current, JalnoVan.Linux.Properties.Resources.InvalidFont, JalnoVan.Linux.Properties.Resources.Info,
                 MessageBox.MessageBoxButtons.Ok, 500, 500);

@@ -35,7 +35,7 @@ namespace JalnoVan.Linux.Tests
             string confile = Path.Combine(Environment.GetEnvironmentVariable("HOME"), ".jalnovan.json");
             try
             {
-                foreach (string size in new[] { "", "60" })
+                foreach (string size in new[] { "", "60", "2a" })
                 {
                     pvm.albumFontSize = size;
                     pvm.OnSaveClickCommand();
@@ -56,6 +56,8 @@ namespace JalnoVan.Linux.Tests
                 saved.Close();
                 Dispatcher.UIThread.RunJobs();
                 Assert.False(vm.Classes);
+                // With no device chosen the player keeps BASS's default device.
+                Assert.Equal(-1, vm.player.deviceID);
 
                 var next = (MainWindowViewModel)TestApp.OpenMainWindow().DataContext;
                 Assert.Equal("30", next.albumFontSize);
@@ -74,12 +76,14 @@ namespace JalnoVan.Linux.Tests
             var vm = (MainWindowViewModel)main.DataContext;
             string file = TestAudio.WriteTaggedWav(Path.Combine(TestAudio.Folder(), "i.wav"), 1, "Info Album", "T", 1);
             vm.AddAudioFiles(new System.Collections.Generic.List<string> { file }, false);
+            vm.allItems[0].ImageBytes = null;
             TestApp.RunRowMenu(0, -1, JalnoVan.Linux.Properties.Resources.AlbumMetaInfo);
 
             var info = Assert.IsType<InfoWindow>(Assert.Single(main.OwnedWindows));
             var texts = info.GetLogicalDescendants().OfType<TextBlock>().Select(t => t.Text).ToList();
             Assert.Contains("Info Album", texts);
             Assert.Contains("No Performer Info", texts);
+            Assert.NotNull(((InfoWindowViewModel)info.DataContext).Cover);
         }
 
         [AvaloniaFact]
