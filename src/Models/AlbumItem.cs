@@ -4,6 +4,7 @@ using System.ComponentModel;
 using System.Collections.ObjectModel;
 using System.Linq;
 using Avalonia.Media.Imaging;
+using Avalonia.Platform;
 using ReactiveUI;
 using System.Text.Json;
 using System.Text.Json.Serialization;
@@ -151,7 +152,7 @@ namespace JalnoVan.Linux.Models
             {
                 _Length = value;
                 // Example: 754 seconds gives Hour 0, remain 754, Min 12, Sec 34, so the text is
-                // the track count, the Tracks resource text, then 12:34.
+                // the track count, the Tracks resource text, then 12:34; 3725 seconds end in 01:02:05.
                 int Hour = _Length / 3600;
                 int remain = _Length - Hour * 3600;
                 int Min = remain / 60;
@@ -161,7 +162,7 @@ namespace JalnoVan.Linux.Models
                 if (CueObj != null)
                 {
                     string TrackText = Properties.Resources.Tracks;
-                    LengthString = String.Format("{0:d2} {1}  {2:d2}:{3:d2}", CueObj.Tracks.Count(), TrackText, Min, Sec);
+                    LengthString = String.Format("{0:d2} {1}  {2}{3:d2}:{4:d2}", CueObj.Tracks.Count(), TrackText, Hour > 0 ? Hour.ToString("d2") + ":" : "", Min, Sec);
                 }
             }
         }
@@ -210,7 +211,7 @@ namespace JalnoVan.Linux.Models
             // GetArtwork decodes a new Bitmap.
             if (ImageBytes == null)
             {
-                return new Bitmap("/Assets/Icon-167.png");
+                return new Bitmap(AssetLoader.Open(new Uri("avares://JalnoVan.Linux/Assets/Icon-167.png")));
             }
             else
             {

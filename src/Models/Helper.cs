@@ -152,6 +152,7 @@ namespace JalnoVan.Linux.Models
                 float rate = 0;
                 rate = Bass.BASS_ChannelGetAttribute(chanDSD, 12u);
                 info.rate = (int)rate;
+                Bass.BASS_StreamFree(chanDSD);
 
                 return info;
             }
@@ -220,6 +221,7 @@ namespace JalnoVan.Linux.Models
                     var stream = Bass.BASS_StreamCreateFile2(filename, 0, 0, 0, false);
                     var pos = Bass.BASS_ChannelGetLength(stream, 0);
                     info.len = (int)Bass.BASS_ChannelBytes2Seconds(stream, pos);
+                    Bass.BASS_StreamFree(stream);
                 }
                 try
                 {
@@ -270,7 +272,7 @@ namespace JalnoVan.Linux.Models
         {
             try
             {
-                TagLib.File f = TagLib.File.Create(filename);
+                using TagLib.File f = TagLib.File.Create(filename);
                 TagLib.Picture[] pics = new Picture[1];
                 byte[] content = AlbumItem.GetBytesFromFile(Machine.GetDefaultCoverImage());
                 if (f.Tag.Pictures.Count() > 0)
@@ -526,14 +528,13 @@ namespace JalnoVan.Linux.Models
                     cueSheet.isGroupped = true;
                     foreach (AlbumItem song in songs)
                     {
-                        secs += song.Length;
                         Track track = new Track();
                         track.Length = song.Length;
                         track.Title = song.CueObj.Tracks[0].Title;
-                        // The start is taken after this song's length has already been added, so
-                        // each index marks where the song ends. Songs of 200 s and 100 s get 3:20
-                        // and 5:00.
+                        // The start is taken before this song's length is added, so each index
+                        // marks where the song starts. Songs of 200 s and 100 s get 0:00 and 3:20.
                         List<Index> indices = new List<Index> { new Index(trackNo, secs / 60, (secs % 60), 0) };
+                        secs += song.Length;
                         track.Indices = indices.ToArray();
                         track.TrackNumber = ++trackNo;
                         track.Performer = song.CueObj.Tracks[0].Performer;

@@ -47,6 +47,20 @@ namespace JalnoVan.Linux.Tests
 
             vm.AddAudioFiles(new List<string> { TestAudio.WriteTaggedWav(Path.Combine(folder, "x.wav"), 1, "Other", "X", 1) }, false);
             Assert.Equal("Other", Assert.Single(vm.allItems).AlbumTitle);
+
+            // An hour-long file: its header gives 3725 s of data, left sparse on disk.
+            string hour = TestAudio.WriteWav(Path.Combine(folder, "hour.wav"), 0);
+            using (var f = new FileStream(hour, FileMode.Open))
+            {
+                f.SetLength(44 + 3725L * 176400);
+                f.Position = 4;
+                f.Write(System.BitConverter.GetBytes(36 + 3725 * 176400));
+                f.Position = 40;
+                f.Write(System.BitConverter.GetBytes(3725 * 176400));
+            }
+            vm.AddAudioFiles(new List<string> { hour }, true);
+            Dispatcher.UIThread.RunJobs();
+            Assert.Contains("01 Tracks  01:02:05", TextsIn((TreeViewItem)tree.ContainerFromIndex(1)));
         }
 
         [AvaloniaFact]
@@ -75,6 +89,7 @@ namespace JalnoVan.Linux.Tests
             string wav = TestAudio.WriteWav(Path.Combine(folder, "disc.wav"), 10);
             string single = TestAudio.WriteTaggedWav(Path.Combine(folder, "s.wav"), 2, "Single", "Only", 1);
             vm.AddAudioFiles(new List<string> { AlbumTests.WriteCue(folder, "disc.wav"), wav, single }, false);
+            vm.allItems[0].ImageBytes = null;
             string list = Path.Combine(folder, "albums.mf");
             vm.SaveAlbumList(list);
 
@@ -86,6 +101,8 @@ namespace JalnoVan.Linux.Tests
             Assert.Equal(7, vm.allItems[0].CueObj.Tracks[2].Indices[0].Seconds);
             Assert.Equal(wav, vm.allItems[0].CueObj.AudioFileFullName);
             Assert.Equal(10, vm.allItems[0].Length);
+            // An album saved without cover bytes shows the bundled cover.
+            Assert.NotNull(Artwork(window).Source);
 
             TestApp.RunRowMenu(0, -1, JalnoVan.Linux.Properties.Resources.RemoveAlbumFromList);
             Assert.Equal("Single", Assert.Single(vm.allItems).AlbumTitle);

@@ -57,6 +57,7 @@ namespace JalnoVan.Linux.Tests
             Assert.True(album.CueObj.isGroupped);
             Assert.Equal(new[] { "First", "Second" }, album.CueObj.Tracks.Select(t => t.Title));
             Assert.Equal(new[] { first, second }, album.CueObj.Tracks.Select(t => t.audioFilePath));
+            Assert.Equal(new[] { 0, 3 }, album.CueObj.Tracks.Select(t => t.Indices[0].Seconds));
             Assert.Equal(5, album.Length);
         }
 
