@@ -12,8 +12,8 @@ namespace JalnoVan.Linux
     public class App : Application
     {
         /// <summary>
-        /// Starts with count 0 and max 1, so a URL handler waits until a first Release. After that,
-        /// each handler hands the single slot back.
+        /// Starts with count 0 and max 1, so a URL handler waits until a first Release, made once
+        /// the main window is built. After that, each handler hands the single slot back.
         /// </summary>
         SemaphoreSlim initialisationSemaphore = new(0, 1);
         SemaphoreSlim eventSemaphore = new(1, 1);
@@ -52,6 +52,7 @@ namespace JalnoVan.Linux
                         {
                             DataContext = new MainWindowViewModel(),
                         };
+                        initialisationSemaphore.Release();
                     };
             }
             base.OnFrameworkInitializationCompleted();

@@ -20,13 +20,12 @@ public class BassApe
     public static extern uint BASS_APE_StreamCreateFile(bool mem, string file, uint offset, uint length, uint flags);
     
     /// <summary>
-    /// These two imports are loaded from the plugin library, unlike the classes that bind them from
-    /// libbass.so.
+    /// Playback and init come from the core library, so libbass.so must be loadable too.
     /// </summary>
-    [DllImport("libbassape.so", EntryPoint = "BASS_ChannelPlay")]
+    [DllImport("libbass.so", EntryPoint = "BASS_ChannelPlay")]
     public static extern bool BASS_ChannelPlay(uint handle, bool restart);
     
-    [DllImport("libbassape.so", EntryPoint = "BASS_Init")]
+    [DllImport("libbass.so", EntryPoint = "BASS_Init")]
     public static extern uint BASS_Init(int device, uint freq, uint flags, uint win, IntPtr dsguid);
     
     /// <summary>

@@ -22,7 +22,7 @@ public class BassDsd
     [DllImport("libbassdsd.so", EntryPoint = "BASS_DSD_StreamCreateFile")]
     public static extern uint BASS_DSD_StreamCreateFile(bool mem, string file, uint offset, uint length, uint flags, uint freq);
     
-    [DllImport("libbassdsd.so", EntryPoint = "BASS_ChannelPlay")]
+    [DllImport("libbass.so", EntryPoint = "BASS_ChannelPlay")]
     public static extern bool BASS_ChannelPlay(uint handle, bool restart);
     
     [DllImport("libbass.so", EntryPoint = "BASS_Init")]

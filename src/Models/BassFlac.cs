@@ -20,13 +20,12 @@ public class BassFlac
     public static extern uint BASS_FLAC_StreamCreateFile(bool mem, string file, uint offset, uint length, uint flags);
     
     /// <summary>
-    /// These two imports are loaded from the plugin library here, not from libbass.so as in most of
-    /// the other plugin classes.
+    /// Playback and init come from the core library, so libbass.so must be loadable too.
     /// </summary>
-    [DllImport("libbassflac.so", EntryPoint = "BASS_ChannelPlay")]
+    [DllImport("libbass.so", EntryPoint = "BASS_ChannelPlay")]
     public static extern bool BASS_ChannelPlay(uint handle, bool restart);
     
-    [DllImport("libbassflac.so", EntryPoint = "BASS_Init")]
+    [DllImport("libbass.so", EntryPoint = "BASS_Init")]
     public static extern uint BASS_Init(int device, uint freq, uint flags, uint win, IntPtr dsguid);
     
     /// <summary>

@@ -28,11 +28,13 @@ public class MacInterop
     /// </summary>
     public static byte[] getBookmarkDataFrom2(string path, out ulong length)
     {
-        byte[] bytePath = Encoding.UTF8.GetBytes(path);
-        // The buffer holds exactly the UTF-8 bytes and no terminating zero byte is added.
+        byte[] bytePath = Encoding.UTF8.GetBytes(path + "\0");
+        // The buffer holds the UTF-8 bytes and a terminating zero byte, as the native side reads a C
+        // string.
         IntPtr ptrPath = Marshal.AllocHGlobal(bytePath.Length);
         Marshal.Copy(bytePath, 0, ptrPath, bytePath.Length);
         IntPtr ptr = getBookmarkDataFrom(ptrPath, out length);
+        Marshal.FreeHGlobal(ptrPath);
         byte[] data = new byte[length];
         // length comes back as ulong and is cast to int here, so a bookmark must stay under 2 GB
         // to copy.
@@ -60,10 +62,12 @@ public class MacInterop
     /// </summary>
     public static bool startAccessFor2(string path)
     {
-        byte[] bytePath = Encoding.UTF8.GetBytes(path);
+        byte[] bytePath = Encoding.UTF8.GetBytes(path + "\0");
         IntPtr ptrPath = Marshal.AllocHGlobal(bytePath.Length);
         Marshal.Copy(bytePath, 0, ptrPath, bytePath.Length);
-        if (startAccessFor(ptrPath))
+        bool started = startAccessFor(ptrPath);
+        Marshal.FreeHGlobal(ptrPath);
+        if (started)
         {
             Console.WriteLine("startAccessFor " + path + " success");
             return true;

@@ -110,7 +110,7 @@ namespace JalnoVan.Linux.Models
             // the unlock and dispose come after it.
             var avaloniaBitmap = new Avalonia.Media.Imaging.Bitmap(
                 Avalonia.Platform.PixelFormat.Bgra8888,
-                AlphaFormat.Premul,
+                AlphaFormat.Unpremul,
                 bitmapData.Scan0,
                 new Avalonia.PixelSize(bitmapData.Width, bitmapData.Height),
                 new Avalonia.Vector(96, 96),
@@ -139,7 +139,7 @@ namespace JalnoVan.Linux.Models
 
             var avaloniaBitmap = new Avalonia.Media.Imaging.Bitmap(
                 Avalonia.Platform.PixelFormat.Bgra8888,
-                AlphaFormat.Premul,
+                AlphaFormat.Unpremul,
                 bitmapData.Scan0,
                 new Avalonia.PixelSize(bitmapData.Width, bitmapData.Height),
                 new Avalonia.Vector(96, 96),

@@ -26,6 +26,7 @@ namespace JalnoVan.Linux.Models
         /// still holds it as a callback.
         /// </summary>
         public BASSFileProc _mySync;
+        private GCHandle _handle;
         public State state
         {
             get
@@ -59,8 +60,8 @@ namespace JalnoVan.Linux.Models
         }
 
         /// <summary>
-        /// Runs the actual work on a worker thread. An empty path only seeks the current stream to
-        /// startTime.
+        /// Runs the actual work on a worker thread and waits for it, so the result is its outcome. An
+        /// empty path only seeks the current stream to startTime.
         /// </summary>
         public bool PlayAudioFile(string audioFilePath, int startTime)
         {
@@ -75,10 +76,11 @@ namespace JalnoVan.Linux.Models
 
                 if (audioFilePath != "")
                 {
-                    //Stop the current stream before creating a new one
+                    //Stop and free the current stream before creating a new one
                     if (state != State.Unknown)
                     {
                         Bass.BASS_ChannelStop(stream);
+                        Bass.BASS_StreamFree(stream);
                         _state = State.Stopped;
                     }
 
@@ -175,9 +177,9 @@ namespace JalnoVan.Linux.Models
                         try
                         {
                             // The handle lets the static SongPlayEnd callback find this Player
-                            // again.
-                            var h = GCHandle.Alloc(current);
-                            Bass.BASS_ChannelSetSync(stream, 1610612738u, 0u, _mySync, GCHandle.ToIntPtr(h));
+                            // again; one handle serves all of its streams.
+                            if (!_handle.IsAllocated) _handle = GCHandle.Alloc(this);
+                            Bass.BASS_ChannelSetSync(stream, 1610612738u, 0u, _mySync, GCHandle.ToIntPtr(_handle));
                         }
                         catch
                         {
@@ -201,6 +203,7 @@ namespace JalnoVan.Linux.Models
                     {
                         var error = Bass.BASS_ErrorGetCode();
                         Console.WriteLine("stream create error=" + error.ToString());
+                        result = false;
                     }
                 }
                 else
@@ -208,7 +211,7 @@ namespace JalnoVan.Linux.Models
                     var startTimeBytes = Bass.BASS_ChannelSeconds2Bytes(stream, startTime);
                     result = Bass.BASS_ChannelSetPosition(stream, startTimeBytes, 0u);
                 }
-            });
+            }).Wait();
 
             volume = Bass.BASS_GetVolume();
 
