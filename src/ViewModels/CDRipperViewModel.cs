@@ -375,9 +375,9 @@ namespace JalnoVan.Linux.ViewModels {
                     string str1 = out1.Substring(start + end);
 
                     this.AlbumTitle = out1.Substring(start, end);
-                    // Split("=")[1] keeps only the text between the first and second '='. Any '='
-                    // inside a title cuts the rest off.
-                    this.AlbumTitle = this.AlbumTitle.Split("=")[1];
+                    // Split("=", 2)[1] keeps all the text after the first '=', so an '=' inside a
+                    // title stays.
+                    this.AlbumTitle = this.AlbumTitle.Split("=", 2)[1];
 
                     start = str1.IndexOf("DTITLE=");
                     string s = "";
@@ -387,7 +387,7 @@ namespace JalnoVan.Linux.ViewModels {
                     {
                         end = str1.Substring(start).IndexOf("\r\n");
                         s = str1.Substring(start, end);
-                        s = s.Split("=")[1];
+                        s = s.Split("=", 2)[1];
                     }
                     this.AlbumTitle += s;
 
@@ -450,14 +450,14 @@ namespace JalnoVan.Linux.ViewModels {
                     int end = out1.Substring(start).IndexOf("\r\n");
                     string str1 = out1.Substring(start, end);
                     string str2 = out1.Substring(start+end);
-                    album.tracks[i] = str1.Split("=")[1];
+                    album.tracks[i] = str1.Split("=", 2)[1];
                     start = str2.IndexOf("TITLE" + i.ToString() + "=");
                     string s = "";
                     if (start > 0)
                     {
                         end = str2.Substring(start).IndexOf("\r\n");
                         s = str2.Substring(start, end);
-                        s = s.Split("=")[1];
+                        s = s.Split("=", 2)[1];
                     }
                     album.tracks[i] += s;
                 }
@@ -490,8 +490,8 @@ namespace JalnoVan.Linux.ViewModels {
             }
             if (onefile == false)
             {
-                // Encoding runs off the UI thread. Only ripButton and busy are posted back through
-                // the dispatcher. result is set directly from the worker.
+                // Encoding runs off the UI thread. ripButton, busy, items and result are bound to
+                // the view, so they are posted back through the dispatcher.
                 Task.Run(async () =>
                 {
                     for (uint track = 0; track < tc; track++)
@@ -513,8 +513,8 @@ namespace JalnoVan.Linux.ViewModels {
                         fileout = fileout.Replace('\\', '-');
                         fileout = Path.Combine(directory, fileout);
 
-                        CDTrack cdtrack = new CDTrack(album.tracks[track], track.ToString(), "", (album.lengths[track] / 75).ToString(), "");
-                        items.Append(cdtrack);
+                        CDTrack cdtrack = new CDTrack(album.tracks[track], (track + 1).ToString(), "", (album.lengths[track] / 75).ToString(), "");
+                        Dispatcher.UIThread.Post(() => items = items.Append(cdtrack).ToArray());
                         // One stream per track. Creation failure stops the whole rip, releases the
                         // drive and re-enables the button before returning.
                         stream = BassCd.BASS_CD_StreamCreate(drive, track, 2097152);
@@ -523,7 +523,7 @@ namespace JalnoVan.Linux.ViewModels {
                         {
                             int err = Bass.BASS_ErrorGetCode();
                             Console.WriteLine("BASS_CD_StreamCreate error: {0}", err);
-                            result = string.Format("BASS_CD_StreamCreate error: {0}", err);
+                            Dispatcher.UIThread.Post(() => result = string.Format("BASS_CD_StreamCreate error: {0}", err));
                             Dispatcher.UIThread.Post(() =>
                             {
                                 ripButton.IsEnabled = true;
@@ -569,7 +569,7 @@ namespace JalnoVan.Linux.ViewModels {
                         }
                         else
                         {
-                            result += "BASS_Encode_FLAC_StartFile";
+                            Dispatcher.UIThread.Post(() => result += "BASS_Encode_FLAC_StartFile");
 
                         }
 
@@ -578,16 +578,17 @@ namespace JalnoVan.Linux.ViewModels {
                         // The loop runs until GetChannelData returns -1 at the end of the track.
                         const ulong WRITE = 10240000;
                         byte[] buffer = new byte[WRITE];
-                        result = "Ripping ....";
+                        Dispatcher.UIThread.Post(() => result = "Ripping ....");
                         while (Bass.GetChannelData((int)stream, buffer, (ulong)WRITE) != -1)
                         {
 
                             float progress = 100f * (Bass.BASS_ChannelGetPosition(stream, 0) / (float)Bass.BASS_ChannelGetLength(stream, 0));
                             Console.WriteLine($"Track {track}: {fileout + ext}: {progress:F0}% completed");
-                            result = $"Track {track}: {progress:F0}% completed.";
+                            string shown = $"Track {track}: {progress:F0}% completed.";
+                            Dispatcher.UIThread.Post(() => result = shown);
                         };
 
-                        result = "Rip Completed";
+                        Dispatcher.UIThread.Post(() => result = "Rip Completed");
                         // Tags are written only after the encoder is stopped and the stream freed,
                         // so TagLib opens the finished file.
                         Bass_enc.BASS_Encode_Stop(stream);
@@ -596,8 +597,8 @@ namespace JalnoVan.Linux.ViewModels {
                         {
                             TagLib.File file = TagLib.File.Create(fileout + ext);
                             file.Tag.Album = this.AlbumTitle;
-                            // Track is the zero-based loop index.
-                            file.Tag.Track =  track;
+                            // Track is the one-based track number.
+                            file.Tag.Track =  track + 1;
                             file.Tag.TrackCount = (uint)tc;
                             file.Tag.Title = album.tracks[track];
                             TagLib.Picture pict = new TagLib.Picture();
@@ -612,7 +613,7 @@ namespace JalnoVan.Linux.ViewModels {
                                     pict.Data = cover_data;
                                 else
                                 {
-                                    System.Drawing.Image im = System.Drawing.Image.FromFile( "/Assets/Icon-167.png");
+                                    System.Drawing.Image im = System.Drawing.Image.FromStream(AssetLoader.Open(new Uri("avares://JalnoVan.Linux/Assets/Icon-167.png")));
                                     using (var ms = new MemoryStream())
                                     {
                                         im.Save(ms, im.RawFormat);
@@ -630,7 +631,7 @@ namespace JalnoVan.Linux.ViewModels {
                         }
                         catch (System.Exception e)
                         {
-                            result = Properties.Resources.OperationError + e.Message;
+                            Dispatcher.UIThread.Post(() => result = Properties.Resources.OperationError + e.Message);
                         }
                     }
                     Dispatcher.UIThread.Post(() =>
@@ -663,7 +664,7 @@ namespace JalnoVan.Linux.ViewModels {
                     {
                         int err = Bass.BASS_ErrorGetCode();
                         Console.WriteLine("BASS_CD_StreamCreate error: {0}", err);
-                        result = string.Format("BASS_CD_StreamCreate error: {0}", err);
+                        Dispatcher.UIThread.Post(() => result = string.Format("BASS_CD_StreamCreate error: {0}", err));
                         Dispatcher.UIThread.Post(() =>
                         {
                             ripButton.IsEnabled = true;
@@ -700,7 +701,7 @@ namespace JalnoVan.Linux.ViewModels {
                         BassOpus_enc.BASS_Encode_OPUS_StartFile(stream, null, 14, fileout + ext);
                     }
                     Console.WriteLine("Rip CD to: {0}", fileout + ext);
-                    result = $"Ripping CD to: {fileout + ext}";
+                    Dispatcher.UIThread.Post(() => result = $"Ripping CD to: {fileout + ext}");
                     int track = 0;
                     while (true)
                     {
@@ -713,15 +714,17 @@ namespace JalnoVan.Linux.ViewModels {
                         if (Bass.GetChannelData((int)stream, buffer, 10240000) < 0)
                         {
                             Console.WriteLine($"end of tarck {track}");
-                            result = $"end of tarck {track}";
+                            string ended = $"end of tarck {track}";
+                            Dispatcher.UIThread.Post(() => result = ended);
                             track++;
                             Console.WriteLine($"Processing track {track}");
-                            result = $"Processing track {track}";
+                            string next = $"Processing track {track}";
+                            Dispatcher.UIThread.Post(() => result = next);
 
                             if (!BassCd.BASS_CD_StreamSetTrack(stream, (uint)track))
                             {
                                 Console.WriteLine("No more tracks");
-                                result = $"No more tracks";
+                                Dispatcher.UIThread.Post(() => result = $"No more tracks");
                                 break;
 
                             }
@@ -730,7 +733,7 @@ namespace JalnoVan.Linux.ViewModels {
                     };
                     Bass_enc.BASS_Encode_Stop(stream);
                     Bass.BASS_StreamFree(stream);
-                    result = "Rip Completed";
+                    Dispatcher.UIThread.Post(() => result = "Rip Completed");
                     try
                     {
                         TagLib.File file = TagLib.File.Create(fileout + ext);
@@ -748,7 +751,7 @@ namespace JalnoVan.Linux.ViewModels {
                                 pict.Data = cover_data;
                             else
                             {
-                                System.Drawing.Image im = System.Drawing.Image.FromFile("/Assets/Icon-167.png");
+                                System.Drawing.Image im = System.Drawing.Image.FromStream(AssetLoader.Open(new Uri("avares://JalnoVan.Linux/Assets/Icon-167.png")));
                                 using (var ms = new MemoryStream())
                                 {
                                     im.Save(ms, im.RawFormat);
@@ -768,7 +771,7 @@ namespace JalnoVan.Linux.ViewModels {
                         using (StreamWriter outputFile = new StreamWriter(fileout + ".cue"))
                         {
                             if (Gener != "")
-                                outputFile.WriteLine("REM GENER {0}", Gener);
+                                outputFile.WriteLine("REM GENRE {0}", Gener);
                             if (Year != "")
                                 outputFile.WriteLine("REM DATE {0}", Year);
                             if (DiscID != "")
@@ -789,9 +792,9 @@ namespace JalnoVan.Linux.ViewModels {
                                 uint ss = msf / 75 % 60;
                                 uint ff = msf % 75;
 
-                                // TRACK numbers are written from the zero-based index, so the
-                                // first track is 00.
-                                outputFile.WriteLine("   TRACK {0:d2} AUDIO", track1);
+                                // TRACK numbers are one more than the zero-based index, so the
+                                // first track is 01.
+                                outputFile.WriteLine("   TRACK {0:d2} AUDIO", track1 + 1);
                                 outputFile.WriteLine("      TITLE \"{0}\"", album.tracks[track1]);
                                 outputFile.WriteLine("      INDEX 01 {0:d2}:{1:d2}:{2:d2}", mm, ss, ff);
                                 list_offset += album.lengths[track1];
@@ -802,7 +805,7 @@ namespace JalnoVan.Linux.ViewModels {
 
                     catch (System.Exception e)
                     {
-                        result = Properties.Resources.OperationError + e.Message;
+                        Dispatcher.UIThread.Post(() => result = Properties.Resources.OperationError + e.Message);
                     }
 
                     Dispatcher.UIThread.Post(() =>
@@ -841,9 +844,8 @@ namespace JalnoVan.Linux.ViewModels {
                         {
 
                             fileout = Path.GetFileName(audioFile);
-                            // Split(".aiff") keeps the part before the first lowercase ".aiff". A
-                            // name ending in ".AIFF" keeps its extension.
-                            fileout = fileout.Split(".aiff")[0];
+                            // The .aiff extension, in any case, is dropped.
+                            fileout = Path.GetFileNameWithoutExtension(fileout);
                             fileout = fileout.Replace(' ', '_');
                             fileout = fileout.Replace('/', '-');
                             fileout = fileout.Replace("\"", "_");
@@ -889,29 +891,30 @@ namespace JalnoVan.Linux.ViewModels {
                             }
                             else
                             {
-                                result += "BASS_Encode_FLAC_StartFile";
+                                Dispatcher.UIThread.Post(() => result += "BASS_Encode_FLAC_StartFile");
                             }
 
 
                             const ulong WRITE = 10240000;
                             byte[] buffer = new byte[WRITE];
-                            result = "Ripping ....";
+                            Dispatcher.UIThread.Post(() => result = "Ripping ....");
                             while (Bass.GetChannelData((int)stream, buffer, (ulong)WRITE) != -1)
                             {
 
                                 float progress = 100f * (Bass.BASS_ChannelGetPosition(stream, 0) / (float)Bass.BASS_ChannelGetLength(stream, 0));
                                 Console.WriteLine($"Track {track}: {fileout + ext}: {progress:F0}% completed");
-                                result = $"Track {track}: {progress:F0}% completed.";
+                                string shown = $"Track {track}: {progress:F0}% completed.";
+                                Dispatcher.UIThread.Post(() => result = shown);
                             };
 
-                            result = "Rip Completed";
+                            Dispatcher.UIThread.Post(() => result = "Rip Completed");
                             Bass_enc.BASS_Encode_Stop(stream);
                             Bass.BASS_StreamFree(stream);
                             try
                             {
                                 TagLib.File file = TagLib.File.Create(fileout + ext);
                                 file.Tag.Album = this.AlbumTitle;
-                                file.Tag.Track = track;
+                                file.Tag.Track = track + 1;
                                 file.Tag.TrackCount = (uint)tc;
                                 file.Tag.Title = Path.GetFileName(fileout);
                                 TagLib.Picture pict = new TagLib.Picture();
@@ -924,7 +927,7 @@ namespace JalnoVan.Linux.ViewModels {
                                         pict.Data = cover_data;
                                     else
                                     {
-                                        System.Drawing.Image im = System.Drawing.Image.FromFile("/Assets/Icon-167.png");
+                                        System.Drawing.Image im = System.Drawing.Image.FromStream(AssetLoader.Open(new Uri("avares://JalnoVan.Linux/Assets/Icon-167.png")));
                                         using (var ms = new MemoryStream())
                                         {
                                             im.Save(ms, im.RawFormat);
@@ -942,20 +945,20 @@ namespace JalnoVan.Linux.ViewModels {
                             }
                             catch (System.Exception e)
                             {
-                                result = Properties.Resources.OperationError + e.Message;
+                                Dispatcher.UIThread.Post(() => result = Properties.Resources.OperationError + e.Message);
                             }
                             // track counts converted AIFF files only and gives each one its
-                            // zero-based Track tag.
+                            // one-based Track tag.
                             track++;
                         }
-                        // This is posted after each file, inside the loop, so the button comes
-                        // back while later files may still be converting.
-                        Dispatcher.UIThread.Post(() =>
-                        {
-                            ripButton.IsEnabled = true;
-                            busy = false;
-                        });
                     }
+                    // This is posted after the loop, so the button comes back only once every
+                    // file is converted.
+                    Dispatcher.UIThread.Post(() =>
+                    {
+                        ripButton.IsEnabled = true;
+                        busy = false;
+                    });
                 });
             }
             else
@@ -1010,7 +1013,7 @@ namespace JalnoVan.Linux.ViewModels {
                     }
                     else
                     {
-                        result += "BASS_Encode_FLAC_StartFile";
+                        Dispatcher.UIThread.Post(() => result += "BASS_Encode_FLAC_StartFile");
 
                     }
                     // The cue sheet is written while the streams are added, so each INDEX comes
@@ -1020,7 +1023,7 @@ namespace JalnoVan.Linux.ViewModels {
                     {
                         outputFile = new StreamWriter(fileout + ".cue");
                         if (Gener != "")
-                            outputFile.WriteLine("REM GENER {0}", Gener);
+                            outputFile.WriteLine("REM GENRE {0}", Gener);
                         if (Year != "")
                             outputFile.WriteLine("REM DATE {0}", Year);
                         if (DiscID != "")
@@ -1035,7 +1038,7 @@ namespace JalnoVan.Linux.ViewModels {
                             if (Path.GetExtension(audioFile).ToUpper() == ".AIFF")
                             {
                                 string str = Path.GetFileName(audioFile);
-                                str = str.Split(".aiff")[0];
+                                str = Path.GetFileNameWithoutExtension(str);
                                 uint stream = Bass.BASS_StreamCreateFile(audioFile, 0, 0, 2097152);
                                 if (stream == 0)
                                 {
@@ -1066,7 +1069,7 @@ namespace JalnoVan.Linux.ViewModels {
                     }
                     catch (System.Exception e)
                     {
-                        result = Properties.Resources.OperationError + e.Message;
+                        Dispatcher.UIThread.Post(() => result = Properties.Resources.OperationError + e.Message);
                         Dispatcher.UIThread.Post(() =>
                         {
                             ripButton.IsEnabled = true;
@@ -1076,7 +1079,7 @@ namespace JalnoVan.Linux.ViewModels {
                     }
 
                     byte[] buffer = new byte[10240000];
-                    result = "Ripping ....";
+                    Dispatcher.UIThread.Post(() => result = "Ripping ....");
                     while (true)
                     {
                         // -1 marks the end of the mixer output, which ends the encode.
@@ -1089,10 +1092,10 @@ namespace JalnoVan.Linux.ViewModels {
 
                         float progress = 100f * (Bass.BASS_ChannelGetPosition(mix, 0) / (float)Bass.BASS_ChannelGetLength(mix, 0));
                         Console.WriteLine($"{fileout + ext}: {progress:F0}% completed");
-                        result = $"{progress:F0}% completed.";
+                        Dispatcher.UIThread.Post(() => result = $"{progress:F0}% completed.");
                     };
 
-                    result = "Rip Completed";
+                    Dispatcher.UIThread.Post(() => result = "Rip Completed");
                     Bass_enc.BASS_Encode_Stop(mix);
                     Bass.BASS_StreamFree(mix);
                     try
@@ -1115,7 +1118,7 @@ namespace JalnoVan.Linux.ViewModels {
                                 pict.Data = cover_data;
                             else
                             {
-                                System.Drawing.Image im = System.Drawing.Image.FromFile("/Assets/Icon-167.png");
+                                System.Drawing.Image im = System.Drawing.Image.FromStream(AssetLoader.Open(new Uri("avares://JalnoVan.Linux/Assets/Icon-167.png")));
                                 using (var ms = new MemoryStream())
                                 {
                                     im.Save(ms, im.RawFormat);
@@ -1133,7 +1136,7 @@ namespace JalnoVan.Linux.ViewModels {
                     }
                     catch (System.Exception e)
                     {
-                        result = Properties.Resources.OperationError + e.Message;
+                        Dispatcher.UIThread.Post(() => result = Properties.Resources.OperationError + e.Message);
                     }
 
                     Dispatcher.UIThread.Post(() =>
@@ -1156,8 +1159,8 @@ namespace JalnoVan.Linux.ViewModels {
             var getDir = await MainWindow.current.StorageProvider.OpenFolderPickerAsync(new FolderPickerOpenOptions{Title=JalnoVan.Linux.Properties.Resources.ChooseAFolder, AllowMultiple = false});
             if (getDir.Count>0)
             {
-                // AbsolutePath is the URI path, so characters such as spaces stay percent-encoded.
-                directory = getDir[0].Path.AbsolutePath;
+                // LocalPath is the file-system path, with spaces and other characters decoded.
+                directory = getDir[0].Path.LocalPath;
             }
         }
         /// <summary>

@@ -6,6 +6,7 @@ using System.Runtime.InteropServices;
 using System.Text;
 using System.Threading.Tasks;
 using Avalonia.Headless.XUnit;
+using Avalonia.Threading;
 using JalnoVan.Linux.Models;
 using JalnoVan.Linux.ViewModels;
 using JalnoVan.Linux.Views;
@@ -116,6 +117,7 @@ namespace JalnoVan.Linux.Tests
             cue.ReadCueSheet(Path.ChangeExtension(flac, "cue"), Encoding.UTF8);
             Assert.Equal(flac, cue.AudioFileFullName);
             Assert.Equal(new[] { "First", "Second", "Third" }, cue.Tracks.Select(t => t.Title));
+            Assert.Equal(new[] { 1, 2, 3 }, cue.Tracks.Select(t => t.TrackNumber));
             Assert.Equal(new[] { 0, 150, 375 }, cue.Tracks.Select(t => t.StartFrames));
         }
 
@@ -126,14 +128,20 @@ namespace JalnoVan.Linux.Tests
             var vm = OpenRipper();
             vm.onefile = false;
             vm.formatIndex = 2;
+            bool offThread = false;
+            vm.PropertyChanged += (sender, e) => offThread |= !Dispatcher.UIThread.CheckAccess();
             vm.RipperCommand();
             Assert.True(TestApp.WaitFor(() => !vm.busy, 60));
+            Assert.False(offThread);
+            Assert.Equal(new[] { "First", "Second", "Third" }, vm.items.Select(t => t.Title));
+            Assert.Equal(new[] { "1", "2", "3" }, vm.items.Select(t => t.Number));
 
             for (int i = 0; i < seconds.Length; i++)
             {
                 string title = new[] { "First", "Second", "Third" }[i];
                 using var file = TagLib.File.Create(Path.Combine(vm.directory, title + ".mp3"));
                 Assert.Equal(title, file.Tag.Title);
+                Assert.Equal((uint)i + 1, file.Tag.Track);
                 Assert.Equal(seconds[i], file.Properties.Duration.TotalSeconds, 0.2);
             }
         }
