@@ -1,4 +1,5 @@
 using Avalonia.Controls;
+using Avalonia.Platform;
 using Avalonia.Platform.Storage;
 using Avalonia.Threading;
 using JalnoVan.Linux.Models;
@@ -169,34 +170,51 @@ namespace JalnoVan.Linux.ViewModels
                             stream = Bass.BASS_StreamCreateFile(myfiles[0], 0, 0, BASS_STREAM_DECODE);
                             break;
                     }
-                    // A zero handle means creation failed. Only the BASS error code is reported.
+                    // A zero handle means creation failed. Only the BASS error code is reported,
+                    // and the button is re-enabled.
                     if (stream == 0)
                     {
                         int err = Bass.BASS_ErrorGetCode();
                         result = "Stream create error: " + err;
+                        Dispatcher.UIThread.Post(() =>
+                        {
+                            convertButton.IsEnabled = true;
+                            busy = false;
+                        });
                         return;
                     }
                     string fname = System.IO.Path.ChangeExtension(myfiles[0], "wav");
-                    // The length is in bytes of decoded PCM. For example, 180 s of 16-bit stereo
-                    // at 44100 Hz is 44100 × 4 × 180 = 31,752,000 bytes, all allocated at once.
-                    ulong len = Bass.BASS_ChannelGetLength(stream, 0);
-                    info = Bass.BASS_ChannelGetInfo(stream);
-                    byte[] buffer = new byte[len];
-                    int nReadLength = Bass.GetChannelData((int)stream, buffer, len);
-                    using (BinaryWriter bw = new BinaryWriter(File.Open(fname, FileMode.Create)))
+                    // A read-only folder or an error length from BASS throws here. The message
+                    // is shown and the button is still re-enabled below.
+                    try
                     {
-                        // Samples are taken as 8-bit only when the stream flag says so, and as
-                        // 16-bit otherwise.
-                        WavePCMFormat pcmFormat = new WavePCMFormat((ushort)info.chans, info.freq, (ushort)((info.flags & BASS_SAMPLE_8BITS) == BASS_SAMPLE_8BITS ? 8 : 16));
-                        bw.Write(pcmFormat.ToBytesArray(), 0, pcmFormat.GetHeaderSize());
-                        // This writes the four ASCII chars of the chunk id, then the 4-byte
-                        // little-endian int data length, then the samples.
-                        bw.Write("data".ToArray());
-                        bw.Write(nReadLength);
-                        bw.Write(buffer, 0, nReadLength);
-                        bw.Close();
+                        // The length is in bytes of decoded PCM. For example, 180 s of 16-bit stereo
+                        // at 44100 Hz is 44100 × 4 × 180 = 31,752,000 bytes, all allocated at once.
+                        ulong len = Bass.BASS_ChannelGetLength(stream, 0);
+                        info = Bass.BASS_ChannelGetInfo(stream);
+                        byte[] buffer = new byte[len];
+                        int nReadLength = Bass.GetChannelData((int)stream, buffer, len);
+                        using (BinaryWriter bw = new BinaryWriter(File.Open(fname, FileMode.Create)))
+                        {
+                            // Samples are taken as 8-bit only when the stream flag says so, and as
+                            // 16-bit otherwise.
+                            WavePCMFormat pcmFormat = new WavePCMFormat((ushort)info.chans, info.freq, (ushort)((info.flags & BASS_SAMPLE_8BITS) == BASS_SAMPLE_8BITS ? 8 : 16));
+                            bw.Write(pcmFormat.ToBytesArray(), 0, pcmFormat.GetHeaderSize());
+                            // This writes the four ASCII chars of the chunk id, then the 4-byte
+                            // little-endian int data length, then the samples.
+                            bw.Write("data".ToArray());
+                            bw.Write(nReadLength);
+                            bw.Write(buffer, 0, nReadLength);
+                            bw.Close();
+                        }
+                        // This is set once the file is written.
+                        result = "Conversion Successfully Completed";
                     }
-
+                    catch (Exception ep)
+                    {
+                        result = JalnoVan.Linux.Properties.Resources.OperationError + ep.Message;
+                    }
+                    Bass.BASS_StreamFree(stream);
                 }
                 Dispatcher.UIThread.Post(() =>
                 {
@@ -205,8 +223,6 @@ namespace JalnoVan.Linux.ViewModels
                 });
 
             }));
-            // This is set as soon as the task is queued, not when it finishes.
-            result = "Conversion Successfully Completed";  
         }
         /// <summary>
         /// Encodes the chosen file to the format picked by formatIndex, then copies album, title
@@ -277,6 +293,11 @@ namespace JalnoVan.Linux.ViewModels
                 {
                     int err = Bass.BASS_ErrorGetCode();
                     result = JalnoVan.Linux.Properties.Resources.StreamCreateError+ ": " + err;
+                    Dispatcher.UIThread.Post(() =>
+                    {
+                        convertButton.IsEnabled = true;
+                        busy = false;
+                    });
                     return;
                 }
                 string fname = myfiles[0].Replace(ext, "wav");
@@ -384,7 +405,7 @@ namespace JalnoVan.Linux.ViewModels
                             {
                                 // Any failure loading the fallback icon is ignored, so album and
                                 // title are still saved.
-                                System.Drawing.Image image = System.Drawing.Image.FromFile("/Assets/Icon-167.png");
+                                System.Drawing.Image image = System.Drawing.Image.FromStream(AssetLoader.Open(new Uri("avares://JalnoVan.Linux/Assets/Icon-167.png")));
                                 using (MemoryStream ms = new MemoryStream())
                                 {
                                     image.Save(ms, image.RawFormat);

@@ -64,6 +64,8 @@ namespace JalnoVan.Linux.Tests
             vm.AudioConvertFiles(new List<string> { text });
             Assert.True(TestApp.WaitFor(() => vm.result != null && vm.result.StartsWith(JalnoVan.Linux.Properties.Resources.StreamCreateError)));
             Assert.EndsWith(": 41", vm.result);
+            Assert.True(TestApp.WaitFor(() => !vm.busy, 3));
+            Assert.True(vm.convertButton.IsEnabled);
         }
 
         [AvaloniaFact]
