@@ -129,18 +129,18 @@ public class NetRadioViewModel : ViewModelBase
     }
 
     /// <summary>
-    /// Only a zero-length call replaces result with the text at buffer; every other call clears
-    /// result.
+    /// Only a zero-length call replaces result with the text at buffer; data chunks leave result
+    /// alone, so "Connected" and the stream title stay shown.
     /// </summary>
     public  void DownloadCallBack(nint buffer, uint length, nint user)
     {
         if (length == 0)
         {
-            result = Marshal.PtrToStringAuto(buffer);
-        }
-        else
-        {
-            result = "";
+            string text = Marshal.PtrToStringAuto(buffer);
+            // The server's header comes on the UI thread inside BASS_StreamCreateURL, before
+            // "Connected"; the end of the download comes on the download thread, so it is posted.
+            if (Dispatcher.UIThread.CheckAccess()) result = text;
+            else Dispatcher.UIThread.Post(() => result = text);
         }
     
         

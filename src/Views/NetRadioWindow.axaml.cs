@@ -5,7 +5,7 @@ namespace JalnoVan.Linux.Views {
         internal Avalonia.Controls.TextBox url;
         internal Avalonia.Controls.ListBox radios;
         public NetRadioWindow() {
-            InitializeComponent();
+            InitializeComponent(true);
             base.WindowStartupLocation = Avalonia.Controls.WindowStartupLocation.CenterOwner;
             base.DataContext = new JalnoVan.Linux.ViewModels.NetRadioViewModel(this);
             base.Width = 600d;

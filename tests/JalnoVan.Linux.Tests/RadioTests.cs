@@ -2,11 +2,13 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text.Json;
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
+using Avalonia.Threading;
 using JalnoVan.Linux.Models;
 using JalnoVan.Linux.ViewModels;
 using JalnoVan.Linux.Views;
@@ -58,11 +60,21 @@ namespace JalnoVan.Linux.Tests
             {
                 var vm = OpenRadio(new Radio("Local", $"http://127.0.0.1:{port}/"));
                 var shown = new List<string>();
-                vm.PropertyChanged += (sender, e) => { if (e.PropertyName == "result") shown.Add(vm.result); };
+                bool offThread = false;
+                vm.PropertyChanged += (sender, e) =>
+                {
+                    offThread |= !Dispatcher.UIThread.CheckAccess();
+                    if (e.PropertyName == "result") shown.Add(vm.result);
+                };
                 vm.ButtonCommand();
                 Assert.Equal("HTTP/1.0 200 OK", shown[1]);
                 Assert.True(shown.IndexOf("Connected") > 1);
                 Assert.True(TestApp.WaitFor(() => shown.Exists(s => s.StartsWith("StreamTitle='song - loop")), 15));
+                // Data chunks leave the line alone; the end of the download clears it, on the UI thread.
+                Assert.DoesNotContain("", shown.Skip(1));
+                station.Kill();
+                Assert.True(TestApp.WaitFor(() => vm.result == null, 10));
+                Assert.False(offThread);
                 Bass.BASS_ChannelStop(vm.stream);
             }
             finally
