@@ -1,5 +1,6 @@
 using Avalonia.Controls;
 using Avalonia.Media.Imaging;
+using Avalonia.Platform;
 using System;
 using System.Collections.Generic;
 using System.Reactive;
@@ -120,31 +121,27 @@ namespace JalnoVan.Linux.ViewModels
       }
 
       /// <summary>
-      /// Performer and artist are read before the -1 check, so trackIndex -1 throws instead of
-      /// clearing the title.
+      /// trackIndex -1 clears the track's fields instead of reading a track.
       /// </summary>
       public void SetAlbumTrackInfo(Models.AlbumItem item,int trackIndex)
       {
       
-         performer = item.CueObj.Tracks[trackIndex].Performer == null ||  item.CueObj.Tracks[trackIndex].Performer == "" ? "" : item.CueObj.Tracks[trackIndex].Performer;
-         artist =  item.CueObj.Tracks[trackIndex].Artist == null ||  item.CueObj.Tracks[trackIndex].Artist == "" ? "" : item.CueObj.Tracks[trackIndex].Artist;
+         performer = trackIndex == -1 || item.CueObj.Tracks[trackIndex].Performer == null ||  item.CueObj.Tracks[trackIndex].Performer == "" ? "" : item.CueObj.Tracks[trackIndex].Performer;
+         artist =  trackIndex == -1 || item.CueObj.Tracks[trackIndex].Artist == null ||  item.CueObj.Tracks[trackIndex].Artist == "" ? "" : item.CueObj.Tracks[trackIndex].Artist;
          if(trackIndex == -1)
          {
             trackTitle = "";  
          }
          else
          { 
-            // An empty title shows "No Artist Info" rather than a blank field.
-            trackTitle = item.CueObj.Tracks[trackIndex].Title == null ||  item.CueObj.Tracks[trackIndex].Title == "" ? "No Artist Info" : item.CueObj.Tracks[trackIndex].Title;
+            // An empty title shows a blank field, so no placeholder text is saved as the title.
+            trackTitle = item.CueObj.Tracks[trackIndex].Title == null ||  item.CueObj.Tracks[trackIndex].Title == "" ? "" : item.CueObj.Tracks[trackIndex].Title;
          }
-         albumTitle = item.AlbumTitle == null ||  item.AlbumTitle == "" ? "No Album Title Info" : item.AlbumTitle;
-         // The cover always comes from the first item, whatever item is passed in, and null
-         // ImageBytes throws.
-         trackNo = item.CueObj.Tracks[trackIndex].TrackNumber.ToString();
-         using (MemoryStream ms = new MemoryStream(this.allItems[0].ImageBytes)) 
-         {
-          Cover = new Bitmap(ms);
-         } 
+         albumTitle = item.AlbumTitle == null ||  item.AlbumTitle == "" ? "" : item.AlbumTitle;
+         // The cover always comes from the first item, whatever item is passed in; null
+         // ImageBytes gives the bundled icon.
+         trackNo = trackIndex == -1 ? "" : item.CueObj.Tracks[trackIndex].TrackNumber.ToString();
+         LoadCover();
       }
       
       public void LoadCover()
@@ -152,7 +149,7 @@ namespace JalnoVan.Linux.ViewModels
          // Falls back to a bundled icon when the item carries no embedded picture.
          if(this.allItems[0].ImageBytes == null)
          {
-            Cover = new Bitmap(@"/Assets/Icon-167.png");
+            Cover = new Bitmap(AssetLoader.Open(new Uri("avares://JalnoVan.Linux/Assets/Icon-167.png")));
             return;
          }
          using (MemoryStream ms = new MemoryStream(this.allItems[0].ImageBytes)) 
@@ -181,7 +178,14 @@ namespace JalnoVan.Linux.ViewModels
                      _coverMimeType="PNG";
                 }
                 }
-                Cover=new Bitmap(file);
+                try
+                {
+                    Cover=new Bitmap(file);
+                }
+                catch (Exception ex)
+                {
+                    this.result = Properties.Resources.OperationError + ex.Message;
+                }
             }
             Console.WriteLine();
          }
@@ -255,9 +259,8 @@ namespace JalnoVan.Linux.ViewModels
         TagLib.Picture pic = new TagLib.Picture();
         pic.Type = TagLib.PictureType.FrontCover;
         pic.Description = "Cover";
-        // The mime type is always JPEG, even when a PNG was chosen and _coverMimeType says
-        // otherwise.
-        pic.MimeType = "image/jpeg";
+        // Cover.Save below always encodes PNG, whatever format was chosen.
+        pic.MimeType = "image/png";
 
         try
         {

@@ -1,5 +1,6 @@
 using Avalonia.Controls;
 using Avalonia.Media.Imaging;
+using Avalonia.Platform;
 using System;
 using System.Collections.Generic;
 using System.Reactive;
@@ -182,6 +183,7 @@ namespace JalnoVan.Linux.ViewModels
         current = w;
         this.allItems = new ObservableCollection<Models.AlbumItem>();
         this.allItems.Add(item);
+        this.allFiles = new ObservableCollection<string> { item.CueObj.AudioFileFullName };
         isExpanded = "True";
         helper = new Helper();
           SetAlbumTrackInfo(0);
@@ -242,13 +244,14 @@ namespace JalnoVan.Linux.ViewModels
          performer = item.Performer == null ||  item.Performer == "" ? "" : item.Performer;
          artist =  item.Artist == null ||  item.Artist == "" ? "" : item.Artist;
 
-            trackTitle = item.CueObj.Tracks[0].Title == null || item.CueObj.Tracks[0].Title == "" ? "No Artist Info" : item.CueObj.Tracks[ 0].Title;
+            trackTitle = item.CueObj.Tracks[0].Title == null || item.CueObj.Tracks[0].Title == "" ? "" : item.CueObj.Tracks[ 0].Title;
 
-         albumTitle = item.AlbumTitle == null ||  item.AlbumTitle == "" ? "No Album Title Info" : item.AlbumTitle;
+         albumTitle = item.AlbumTitle == null ||  item.AlbumTitle == "" ? "" : item.AlbumTitle;
          trackNo = item.CueObj.Tracks[0].TrackNumber.ToString();
-         using (MemoryStream ms = new MemoryStream(item.ImageBytes)) 
+         using (MemoryStream ms = new MemoryStream(item.ImageBytes ?? new byte[0])) 
          {
-              // Image data that cannot be decoded leaves the cover empty instead of throwing.
+              // Image data that is missing or cannot be decoded leaves the cover empty instead of
+              // throwing.
               try
               {
                    Cover = new Bitmap(ms);
@@ -265,7 +268,7 @@ namespace JalnoVan.Linux.ViewModels
       {
          if(this.allItems[0].ImageBytes == null)
          {
-            Cover = new Bitmap(@"/Assets/Icon-167.png");
+            Cover = new Bitmap(AssetLoader.Open(new Uri("avares://JalnoVan.Linux/Assets/Icon-167.png")));
             return;
          }
          using (MemoryStream ms = new MemoryStream(this.allItems[0].ImageBytes)) 
@@ -290,7 +293,14 @@ namespace JalnoVan.Linux.ViewModels
           {
               _coverMimeType="PNG";
           }
-          Cover=new Bitmap(file);
+          try
+          {
+            Cover=new Bitmap(file);
+          }
+          catch (Exception ex)
+          {
+            this.result = Properties.Resources.OperationError + ex.Message;
+          }
         }
         Console.WriteLine();
       }
@@ -355,13 +365,13 @@ bool resultOK=true;
          f.Tag.AlbumArtists = new string[] { artist };
          f.Tag.Performers = new string[] { performer};
          f.Tag.Title = trackTitle;
-         // Throws on an empty or non-numeric track number, which ends the whole save loop.
-         f.Tag.Track=(uint)int.Parse(trackNo);
+         // An empty or non-numeric track number is saved as 0.
+         f.Tag.Track=uint.TryParse(trackNo, out uint trackNoValue) ? trackNoValue : 0;
         TagLib.Picture pic = new TagLib.Picture();
         pic.Type = TagLib.PictureType.FrontCover;
         pic.Description = "Cover";
-        // The mime type is always JPEG regardless of the cover's real format.
-        pic.MimeType = "image/jpeg";
+        // Cover.Save below always encodes PNG, whatever format was chosen.
+        pic.MimeType = "image/png";
         try
         { 
           using (var stream = new MemoryStream())
@@ -369,13 +379,14 @@ bool resultOK=true;
             Cover.Save(stream);
             pic.Data = stream.ToArray();
           }
+          // The file keeps its pictures when the cover is empty or cannot be encoded.
+          f.Tag.Pictures = new TagLib.IPicture[] { pic };
         }
         catch (Exception ex)
         {
-          MessageBox.Show(current, this.result, "Error Saving artwork data: " + ex.Message, MessageBox.MessageBoxButtons.Ok, 500, 500);
+          resultOK=false;
+          MessageBox.Show(current, "Error Saving artwork data: " + ex.Message, "Result", MessageBox.MessageBoxButtons.Ok, 500, 500);
         }
-
-         f.Tag.Pictures = new TagLib.IPicture[] { pic };
          }
          else if(allItems[i].isModified)
         {
@@ -387,7 +398,8 @@ bool resultOK=true;
          TagLib.Picture pic = new TagLib.Picture();
          pic.Type = TagLib.PictureType.FrontCover;
          pic.Description = "Cover";
-         pic.MimeType = "image/jpeg";
+         // ImageBytes was stored by the window as PNG.
+         pic.MimeType = "image/png";
             try
             {
                   // A plain assignment; the picture may carry null data when the item has no
@@ -415,11 +427,11 @@ bool resultOK=true;
         catch (Exception ex)
         {
                 this.result = Properties.Resources.OperationError + ex.Message;
+                resultOK=false;
                 MessageBox.Show(current, this.result, "Result",MessageBox.MessageBoxButtons.Ok, 500,500);
         }
         }
-        // resultOK is cleared only by the picture step, so the success message still shows after a
-        // failed f.Save.
+        // The success message shows only when every file and picture step succeeded.
         if(resultOK)
         {
               MessageBox.Show(current, Properties.Resources.Metainfosaved, Properties.Resources.Result, MessageBox.MessageBoxButtons.Ok, 500,500);
@@ -449,6 +461,7 @@ bool resultOK=true;
                                 "*.wv",
                                 "*.aiff",
                                 "*.dsf",
+                                "*.dff",
                                 "*.m4a",
                                 "*.wav",
                                 "*.ogg",

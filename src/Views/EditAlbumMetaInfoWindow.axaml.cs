@@ -49,15 +49,15 @@ public partial class EditAlbumMetaInfoWindow : Window
         var viewModel = (this.DataContext as EditAlbumMetaInfoViewModel);
         var treeView = (this as Window).Get<TreeView>("albums");
 
-        _selectedTrackIndex = getSelectedAlbumTrackIndex(sender, e);
+        int trackIndex = getSelectedAlbumTrackIndex(sender, e);
         // The album node yields -1, which is mapped to 0 so that the first track's fields are
-        // shown.
-        _selectedTrackIndex = _selectedTrackIndex == -1 ? 0 : _selectedTrackIndex;
+        // shown; the album node still toggles isExpanded below.
+        _selectedTrackIndex = trackIndex == -1 ? 0 : trackIndex;
         viewModel.SetAlbumTrackInfo(_item, _selectedTrackIndex);
 
         viewModel.selectedIndex = _selectedTrackIndex;
 
-        if (_selectedTrackIndex == -1)
+        if (trackIndex == -1)
         {
             if (viewModel.isExpanded == "True")
                 viewModel.isExpanded = "False";

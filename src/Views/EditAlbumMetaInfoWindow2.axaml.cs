@@ -205,10 +205,9 @@ namespace JalnoVan.Linux.Views
 
                 try
                 {
-                    // Only the first cue track is updated. Int32.Parse throws on empty or
-                    // non-numeric text, and because the title is assigned after it, the title is
-                    // then left unchanged too.
-                    ai.CueObj.Tracks[0].TrackNumber = Int32.Parse(viewModel.trackNo);
+                    // Only the first cue track is updated. Empty or non-numeric text gives track
+                    // number 0, as the save does.
+                    ai.CueObj.Tracks[0].TrackNumber = Int32.TryParse(viewModel.trackNo, out int trackNo) ? trackNo : 0;
                     ai.CueObj.Tracks[0].Title = viewModel.trackTitle;
                 }
                 catch (Exception e2)
@@ -218,8 +217,8 @@ namespace JalnoVan.Linux.Views
 
 
 
-                // If saving the cover fails (for example when no cover is loaded), the PNG at
-                // /Assets/Icon-167.png is stored instead, so ImageBytes is still replaced.
+                // If saving the cover fails (for example when no cover is loaded), the bundled
+                // Icon-167.png is stored instead, so ImageBytes is still replaced.
                 try
                 {
                     MemoryStream memStream = new MemoryStream();
@@ -231,7 +230,7 @@ namespace JalnoVan.Linux.Views
                     Console.WriteLine("image render error");
                     using (MemoryStream memStream = new MemoryStream())
                     {
-                        System.Drawing.Bitmap bmp = new System.Drawing.Bitmap("/Assets/Icon-167.png");
+                        using System.Drawing.Bitmap bmp = new System.Drawing.Bitmap(Avalonia.Platform.AssetLoader.Open(new Uri("avares://JalnoVan.Linux/Assets/Icon-167.png")));
                         bmp.Save(memStream, System.Drawing.Imaging.ImageFormat.Png);
                         ai.ImageBytes = memStream.ToArray(); 
                     }
@@ -286,14 +285,14 @@ namespace JalnoVan.Linux.Views
         }
 
         
-        private void SetupDnd(string suffix, Action<DataObject> factory, DragDropEffects effects)
+        private void SetupDnd(string suffix, Func<DataObject, Task> factory, DragDropEffects effects)
         {
             // Pressing on the DragMe border starts a drag whose data is filled by the factory
             // passed in.
             this.Get<Avalonia.Controls.Border>("DragMe").PointerPressed += async (s, e) =>
             {
                 var d = new DataObject();
-                factory(d);
+                await factory(d);
 
                 await DragDrop.DoDragDrop(e, d, effects);
             };
@@ -364,7 +363,7 @@ namespace JalnoVan.Linux.Views
                                 }
                                 else
                                 {
-                                    Console.WriteLine("unsupported file=" + i.TryGetLocalPath());
+                                    Console.WriteLine("unsupported file=" + s);
                                 }
                             }
                         }

@@ -136,22 +136,43 @@ namespace JalnoVan.Linux.Tests
         public void TagsSavedInTheMetadataEditorsReadBack()
         {
             var main = TestApp.OpenMainWindow();
-            string file = TestAudio.WriteTaggedWav(Path.Combine(TestAudio.Folder(), "t.wav"), 1, "Before", "Song", 1);
+            string folder = TestAudio.Folder();
+            string file = TestAudio.WriteTaggedWav(Path.Combine(folder, "t.wav"), 1, "Before", "Song", 1);
+            string other = TestAudio.WriteTaggedWav(Path.Combine(folder, "u.wav"), 1, "Before", "Other", 2);
             var editor = new EditAlbumMetaInfoWindow2();
             editor.Show();
             var vm = (EditAlbumMetaInfoViewModel2)editor.DataContext;
-            vm.allItems.Add(new Helper().ProcessSingleAudioFileAsync(file));
-            vm.allFiles.Add(file);
-            editor.FindControl<ListBox>("albums").SelectedIndex = 0;
+            foreach (string f in new[] { file, other })
+            {
+                vm.allItems.Add(new Helper().ProcessSingleAudioFileAsync(f));
+                vm.allFiles.Add(f);
+            }
+            var list = editor.FindControl<ListBox>("albums");
+            list.SelectedIndex = 0;
             Dispatcher.UIThread.RunJobs();
             vm.albumTitle = "After";
             vm.trackTitle = "New title";
+            vm.trackNo = "";
             vm.OnSaveClickCommand();
 
             using (var tags = TagLib.File.Create(file))
             {
                 Assert.Equal("After", tags.Tag.Album);
                 Assert.Equal("New title", tags.Tag.Title);
+                Assert.Equal(0u, tags.Tag.Track);
+                Assert.Equal("image/png", tags.Tag.Pictures[0].MimeType);
+            }
+
+            // A title blanked with the track number stays blank after showing another file.
+            vm.trackTitle = "";
+            list.SelectedIndex = 1;
+            Dispatcher.UIThread.RunJobs();
+            list.SelectedIndex = 0;
+            Dispatcher.UIThread.RunJobs();
+            vm.OnSaveClickCommand();
+            using (var tags = TagLib.File.Create(file))
+            {
+                Assert.True(string.IsNullOrEmpty(tags.Tag.Title));
             }
 
             var mainVm = (MainWindowViewModel)main.DataContext;
