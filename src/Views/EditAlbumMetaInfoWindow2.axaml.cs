@@ -328,8 +328,10 @@ namespace JalnoVan.Linux.Views
                             {
                                 Console.WriteLine("file=" + i.TryGetLocalPath());
                                 // allItems and allFiles are appended together, so the same index
-                                // refers to the same track in both.
-                                AlbumItem ai = _helper.ProcessAudioFiles(new List<string>() { i.TryGetLocalPath() })[0];
+                                // refers to the same track in both. A file the helper cannot read
+                                // gives no item and is skipped.
+                                AlbumItem ai = _helper.ProcessAudioFiles(new List<string>() { i.TryGetLocalPath() }).FirstOrDefault();
+                                if (ai == null) continue;
                                 viewModel.allItems.Add(ai);
                                 viewModel.allFiles.Add(i.TryGetLocalPath());
                             }
@@ -357,8 +359,9 @@ namespace JalnoVan.Linux.Views
                                     imgCount++;
                                     allJpgTypeAudioFiles.Add(slp);
                                     Console.WriteLine("i=" + s);
-                                    viewModel.allFiles.Add(slp);
                                     AlbumItem ai = _helper.ProcessSingleAudioFileAsync(slp);
+                                    if (ai == null) continue;
+                                    viewModel.allFiles.Add(slp);
                                     viewModel.allItems.Add(ai);
                                 }
                                 else

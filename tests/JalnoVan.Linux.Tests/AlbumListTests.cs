@@ -6,6 +6,7 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input;
+using Avalonia.Platform.Storage;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using JalnoVan.Linux.Models;
@@ -142,11 +143,17 @@ namespace JalnoVan.Linux.Tests
             var editor = new EditAlbumMetaInfoWindow2();
             editor.Show();
             var vm = (EditAlbumMetaInfoViewModel2)editor.DataContext;
-            foreach (string f in new[] { file, other })
-            {
-                vm.allItems.Add(new Helper().ProcessSingleAudioFileAsync(f));
-                vm.allFiles.Add(f);
-            }
+            // A DSD file the helper cannot read, alone or in a folder, is left out of the drop.
+            string dsd = Directory.CreateDirectory(Path.Combine(folder, "dsd")).FullName;
+            File.WriteAllText(Path.Combine(dsd, "x.dff"), "FRM8");
+            var sp = editor.StorageProvider;
+            var data = new DataObject();
+            data.Set(DataFormats.Files, new IStorageItem[] { sp.TryGetFileFromPathAsync(file).Result, sp.TryGetFileFromPathAsync(other).Result,
+                sp.TryGetFileFromPathAsync(Path.Combine(dsd, "x.dff")).Result, sp.TryGetFolderFromPathAsync(dsd).Result });
+            var target = editor.FindControl<Border>("DragMe");
+            target.RaiseEvent(new DragEventArgs(DragDrop.DropEvent, data, target, new Point(1, 1), KeyModifiers.None));
+            Assert.Equal(new[] { file, other }, vm.allFiles);
+            Assert.Equal(2, vm.allItems.Count);
             var list = editor.FindControl<ListBox>("albums");
             list.SelectedIndex = 0;
             Dispatcher.UIThread.RunJobs();
