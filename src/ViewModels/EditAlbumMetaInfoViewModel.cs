@@ -209,8 +209,17 @@ namespace JalnoVan.Linux.ViewModels
       public void OnSaveClickCommand()
       {
         var _top=_allItems[0].CueObj;
-        // Any format TagLib cannot open throws here, before any field is written.
-        TagLib.File f = TagLib.File.Create(_top.AudioFileFullName);
+        // Any format TagLib cannot open is reported here, before any field is written.
+        TagLib.File f;
+        try
+        {
+          f = TagLib.File.Create(_top.AudioFileFullName);
+        }
+        catch (Exception ex)
+        {
+          this.result = Properties.Resources.OperationError + ex.Message;
+          return;
+        }
         string result=_top.AudioFileFullName.Split(Path.DirectorySeparatorChar).Last().Split('.').Last().ToUpper();
 
 

@@ -194,6 +194,13 @@ namespace JalnoVan.Linux.Tests
             {
                 Assert.Equal("From the context menu", tags.Tag.Album);
             }
+
+            // An album on a TTA image, which TagLib cannot open, reports the error on saving.
+            mainVm.AddAudioFiles(new List<string> { AlbumTests.WriteCue(folder, "disc.tta"), TestAudio.WriteWav(Path.Combine(folder, "disc.tta"), 10) }, false);
+            TestApp.RunRowMenu(0, -1, JalnoVan.Linux.Properties.Resources.EditAudioFileMetaData);
+            var ttaVm = (EditAlbumMetaInfoViewModel)main.OwnedWindows.Last().DataContext;
+            ttaVm.OnSaveClickCommand();
+            Assert.StartsWith(JalnoVan.Linux.Properties.Resources.OperationError, ttaVm.result);
         }
     }
 }
