@@ -6,6 +6,7 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input;
+using Avalonia.Platform.Storage;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using JalnoVan.Linux.Models;
@@ -153,22 +154,49 @@ namespace JalnoVan.Linux.Tests
         public void TagsSavedInTheMetadataEditorsReadBack()
         {
             var main = TestApp.OpenMainWindow();
-            string file = TestAudio.WriteTaggedWav(Path.Combine(TestAudio.Folder(), "t.wav"), 1, "Before", "Song", 1);
+            string folder = TestAudio.Folder();
+            string file = TestAudio.WriteTaggedWav(Path.Combine(folder, "t.wav"), 1, "Before", "Song", 1);
+            string other = TestAudio.WriteTaggedWav(Path.Combine(folder, "u.wav"), 1, "Before", "Other", 2);
             var editor = new EditAlbumMetaInfoWindow2();
             editor.Show();
             var vm = (EditAlbumMetaInfoViewModel2)editor.DataContext;
-            vm.allItems.Add(new Helper().ProcessSingleAudioFileAsync(file));
-            vm.allFiles.Add(file);
-            editor.FindControl<ListBox>("albums").SelectedIndex = 0;
+            // A DSD file the helper cannot read, alone or in a folder, is left out of the drop.
+            string dsd = Directory.CreateDirectory(Path.Combine(folder, "dsd")).FullName;
+            File.WriteAllText(Path.Combine(dsd, "x.dff"), "FRM8");
+            var sp = editor.StorageProvider;
+            var data = new DataObject();
+            data.Set(DataFormats.Files, new IStorageItem[] { sp.TryGetFileFromPathAsync(file).Result, sp.TryGetFileFromPathAsync(other).Result,
+                sp.TryGetFileFromPathAsync(Path.Combine(dsd, "x.dff")).Result, sp.TryGetFolderFromPathAsync(dsd).Result });
+            var target = editor.FindControl<Border>("DragMe");
+            target.RaiseEvent(new DragEventArgs(DragDrop.DropEvent, data, target, new Point(1, 1), KeyModifiers.None));
+            Assert.Equal(new[] { file, other }, vm.allFiles);
+            Assert.Equal(2, vm.allItems.Count);
+            var list = editor.FindControl<ListBox>("albums");
+            list.SelectedIndex = 0;
             Dispatcher.UIThread.RunJobs();
             vm.albumTitle = "After";
             vm.trackTitle = "New title";
+            vm.trackNo = "";
             vm.OnSaveClickCommand();
 
             using (var tags = TagLib.File.Create(file))
             {
                 Assert.Equal("After", tags.Tag.Album);
                 Assert.Equal("New title", tags.Tag.Title);
+                Assert.Equal(0u, tags.Tag.Track);
+                Assert.Equal("image/png", tags.Tag.Pictures[0].MimeType);
+            }
+
+            // A title blanked with the track number stays blank after showing another file.
+            vm.trackTitle = "";
+            list.SelectedIndex = 1;
+            Dispatcher.UIThread.RunJobs();
+            list.SelectedIndex = 0;
+            Dispatcher.UIThread.RunJobs();
+            vm.OnSaveClickCommand();
+            using (var tags = TagLib.File.Create(file))
+            {
+                Assert.True(string.IsNullOrEmpty(tags.Tag.Title));
             }
 
             var mainVm = (MainWindowViewModel)main.DataContext;
@@ -183,6 +211,13 @@ namespace JalnoVan.Linux.Tests
             {
                 Assert.Equal("From the context menu", tags.Tag.Album);
             }
+
+            // An album on a TTA image, which TagLib cannot open, reports the error on saving.
+            mainVm.AddAudioFiles(new List<string> { AlbumTests.WriteCue(folder, "disc.tta"), TestAudio.WriteWav(Path.Combine(folder, "disc.tta"), 10) }, false);
+            TestApp.RunRowMenu(0, -1, JalnoVan.Linux.Properties.Resources.EditAudioFileMetaData);
+            var ttaVm = (EditAlbumMetaInfoViewModel)main.OwnedWindows.Last().DataContext;
+            ttaVm.OnSaveClickCommand();
+            Assert.StartsWith(JalnoVan.Linux.Properties.Resources.OperationError, ttaVm.result);
         }
     }
 }
